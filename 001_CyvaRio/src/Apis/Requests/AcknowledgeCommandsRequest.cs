@@ -1,0 +1,9 @@
+namespace CyvaRio.Apis.Requests;
+
+public class AcknowledgeCommandsRequest
+{
+    /// <summary>
+    /// An array, so several commands can be acknowledged at once.
+    /// </summary>
+    public Guid[] CommandIds { get; set; }
+}

@@ -1,0 +1,18 @@
+using MQTTnet;
+using System.Text;
+
+namespace CyvaRio.Commands.Receivers.Iot.Extensions;
+
+public static class MqttExtensions
+{
+    /// <summary>
+    /// Decodes the payload as UTF-8; an empty payload gives an empty string.
+    /// </summary>
+    public static (string topic, string message) GetTopicAndMessage(MqttApplicationMessage message)
+    {
+        var topic = message.Topic;
+        var payloadReadOnly = message.Payload; // ReadOnlySequence<byte>
+        var payloadString = Encoding.UTF8.GetString(payloadReadOnly);
+        return new(topic, payloadString);
+    }
+}

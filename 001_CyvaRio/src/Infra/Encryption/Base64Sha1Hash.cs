@@ -1,0 +1,12 @@
+using System.Security.Cryptography;
+
+namespace CyvaRio.Infra.Encryption;
+
+public class Base64Sha1Hash : ISha1Hash
+{
+    public string Hash(byte[] data)
+    {
+        var base64 = Convert.ToBase64String(SHA1.HashData(data));
+        return base64;
+    }
+}

@@ -1,0 +1,6 @@
+namespace CyvaRio.Infra.Exceptions;
+
+public class InvalidAccountIdException : Exception
+{
+    public string AccountId { get; }
+}

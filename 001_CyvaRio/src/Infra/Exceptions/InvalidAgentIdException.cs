@@ -1,0 +1,6 @@
+namespace CyvaRio.Infra.Exceptions;
+
+public class InvalidAgentIdException : Exception
+{
+    public string AgentId { get; }
+}

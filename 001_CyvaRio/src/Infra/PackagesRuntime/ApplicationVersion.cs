@@ -1,0 +1,3 @@
+namespace CyvaRio.Infra.PackagesRuntime;
+
+public record ApplicationVersion(string Name, Version Version);

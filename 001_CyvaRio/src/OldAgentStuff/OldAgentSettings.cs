@@ -1,0 +1,9 @@
+namespace CyvaRio.OldAgentStuff
+{
+    public class OldAgentSettings
+    {
+        public string AccountId { get; set; }
+
+        public string AgentId { get; set; }
+    }
+}

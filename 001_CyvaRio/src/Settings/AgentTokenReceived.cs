@@ -1,0 +1,15 @@
+namespace CyvaRio.Settings
+{
+    /// <summary>
+    /// Settings payload that also carries the enrollment token.
+    /// </summary>
+    public class AgentTokenReceived : CyvaRio.Settings.Models.AgentSettingsReceived
+    {
+        public string Token { get; set; }
+        /// <summary>
+        /// Null means no customer is assigned.
+        /// </summary>
+        public int? CusotmerId { get; set; }
+        public int? FolderId { get; set; }
+    }
+}
