@@ -7,5 +7,5 @@ namespace CyvaRio.Apis;
 /// </summary>
 public interface IAgentApiLogger
 {
-    ILogger Logger { get; }
+    Serilog.ILogger Logger { get; }
 }

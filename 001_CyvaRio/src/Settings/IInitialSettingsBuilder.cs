@@ -1,4 +1,4 @@
-using CyvaRio.Settings.InitialSettingsBuilder;
+using static CyvaRio.Settings.InitialSettingsBuilder;
 using CyvaRio.Settings.Repository;
 
 namespace CyvaRio.Settings;
@@ -8,7 +8,7 @@ namespace CyvaRio.Settings;
 /// </summary>
 public interface IInitialSettingsBuilder
 {
-    ValueTask<(CreateSettingsFileResult result, AgentSettingsDto settings)> CreateSettingsFile(string agentId,
+    ValueTask<(CreateSettingsFileResult createSettingsFileResult, AgentSettingsDto agentSettingsDto)> CreateSettingsFile(string agentId,
         string encryptedAccountId, string accountAgentInstallationId, string environment, string customerId,
         string folderId);
 }

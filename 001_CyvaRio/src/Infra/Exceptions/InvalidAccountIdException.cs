@@ -1,6 +1,6 @@
 namespace CyvaRio.Infra.Exceptions;
 
-public class InvalidAccountIdException : Exception
+public class InvalidAccountIdException(string accountId) : Exception($"Invalid account id: {accountId}")
 {
-    public string AccountId { get; }
+    public string AccountId { get; } = accountId;
 }

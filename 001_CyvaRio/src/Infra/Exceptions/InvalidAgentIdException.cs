@@ -1,6 +1,6 @@
 namespace CyvaRio.Infra.Exceptions;
 
-public class InvalidAgentIdException : Exception
+public class InvalidAgentIdException(string agentId) : Exception($"Invalid agent id: {agentId}")
 {
-    public string AgentId { get; }
+    public string AgentId { get; } = agentId;
 }

@@ -1,4 +1,4 @@
-using CyvaRio.Settings.InitialSettingsBuilder;
+using static CyvaRio.Settings.InitialSettingsBuilder;
 using CyvaRio.Settings.Repository;
 
 namespace CyvaRio.Infra.UniqueIdentifier;

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using CyvaRio.Apis;
+using CyvaRio.Infra.Communication;
 using CyvaRio.Infra.Delay;
 using CyvaRio.Infra.Eventing;
 using CyvaRio.Infra.Hosting;
@@ -67,7 +68,7 @@ namespace CyvaRio.Settings.Sync
 
             // A failed sync leaves the last-success time unchanged, so the next resume tries
             // again.
-            if (agentResponse.Status != ResponseStatus.Success ||
+            if (agentResponse.Status != ResponseStatus.Ok ||
                 agentResponse.Value == null)
             {
                 _logger.LogError("Error from agent sync");

@@ -384,6 +384,45 @@ namespace CyvaRio.Commands.Receivers.Iot
         }
 
         /// <summary>
+        /// Connects the configured client on each port the selector offers, at most
+        /// <see cref="MaxPortAttemptsPerConnect"/> of them and within <see cref="ConnectWithFallbackBudget"/>
+        /// in all, rebuilding the options for each port. The first port that connects is remembered as
+        /// reachable. When every port fails, an <see cref="AggregateException"/> holds each port's failure.
+        /// </summary>
+        protected async Task<MqttClientConnectResult> ConnectWithPortFallbackAsync()
+        {
+            var ports = _portSelector.GetPortsToTry(_configuredTcpPort).Take(MaxPortAttemptsPerConnect).ToList();
+            var failures = new List<Exception>();
+
+            using var budgetCts = CancellationTokenSource.CreateLinkedTokenSource(_applicationLifetime.ApplicationStopping);
+            budgetCts.CancelAfter(ConnectWithFallbackBudget);
+
+            foreach (var port in ports)
+            {
+                BuildMqttClientOptions(_clientId, _currentCertificate, _tcpServer, port);
+
+                try
+                {
+                    using var cts = CreateNetworkOperationCts(budgetCts.Token);
+                    var result = await _mqttClient.ConnectAsync(_mqttClientOptions, cts.Token);
+                    _portSelector.RecordReachablePort(port);
+                    _logger.LogInformation("IoT connected to {Server} on port {Port} ({Caller})", _tcpServer, port, _callerType);
+                    return result;
+                }
+                catch (Exception ex) when (!_applicationLifetime.ApplicationStopping.IsCancellationRequested)
+                {
+                    _logger.LogDebug(ex, "IoT connect to {Server} on port {Port} failed ({Caller})", _tcpServer, port, _callerType);
+                    failures.Add(ex);
+
+                    if (budgetCts.IsCancellationRequested)
+                        break;
+                }
+            }
+
+            throw new AggregateException($"IoT connect to {_tcpServer} failed on ports {string.Join(", ", ports)}", failures);
+        }
+
+        /// <summary>
         /// Builds <see cref="MqttClientOptions"/> (client id, mutual TLS with server-certificate validation,
         /// keep-alive, timeout, MQTT 5) for the given server and port.
         /// </summary>

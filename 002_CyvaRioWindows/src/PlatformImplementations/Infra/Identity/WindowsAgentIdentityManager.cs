@@ -79,7 +79,7 @@ namespace CyvaRio.Windows.PlatformImplementations.Infra.Identity
 
                 // Recovery settings are written only after a successful create, so a failure
                 // leaves the earlier recovery copy in place.
-                _settingsRecovery.WriteRecoverySettings(agentSettings, isNewInstallation: true);
+                _settingsRecovery.WriteRecoverySettings(agentSettings, deleteExisting: true);
 
                 // On failure from the command line the service stays stopped and the exception
                 // propagates.
@@ -124,7 +124,7 @@ namespace CyvaRio.Windows.PlatformImplementations.Infra.Identity
                     CustomerId = settings.CustomerId,
                     FolderId = settings.FolderId
                 },
-                shouldAlsoWriteHerein: false);
+                deleteExistingBackup: false);
 
             return settings;
         }

@@ -61,15 +61,15 @@ internal sealed class WindowsCertificateRejectionRestartHandler : ICertificateRe
         try
         {
             var createOutput = await _terminalService.ExecuteCommandAsync(createCommand, CancellationToken.None,
-                raiseOnError: true, timeout: CommandTimeout);
+                throwOnError: true, timeout: CommandTimeout);
 
             _logger.LogInformation("Created restart scheduled task ({TaskName}): {Output}", "CyvaRioRestart",
                 createOutput);
 
-            // Runs only if creation succeeded, since raiseOnError makes a failed create throw
+            // Runs only if creation succeeded, since throwOnError makes a failed create throw
             // before this line.
             var runOutput = await _terminalService.ExecuteCommandAsync(runCommand, CancellationToken.None,
-                raiseOnError: true, timeout: CommandTimeout);
+                throwOnError: true, timeout: CommandTimeout);
 
             _logger.LogInformation("Triggered restart scheduled task ({TaskName}): {Output}", "CyvaRioRestart",
                 runOutput);

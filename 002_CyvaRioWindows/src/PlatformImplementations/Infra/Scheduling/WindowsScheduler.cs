@@ -73,8 +73,8 @@ internal sealed class WindowsScheduler : IPlatformScheduler
             var output = await _terminalService.ExecuteCommandAsync(
                 createTaskCommand,
                 cancellationToken,
-                isAdmin: true,
-                commandTimeout: CommandTimeout);
+                throwOnError: true,
+                timeout: CommandTimeout);
 
             _logger.LogInformation(
                 "Created uninstall scheduled task ({TaskName}) for {RunAt} to remove product {ProductCode}: {Output}",
@@ -109,8 +109,8 @@ internal sealed class WindowsScheduler : IPlatformScheduler
             await _terminalService.ExecuteCommandAsync(
                 $"schtasks /Run /TN \"{CyvaRioUninstallTaskName}\"",
                 cancellationToken,
-                isAdmin: true,
-                commandTimeout: CommandTimeout);
+                throwOnError: true,
+                timeout: CommandTimeout);
         }
         catch (Exception ex)
         {
@@ -133,8 +133,8 @@ internal sealed class WindowsScheduler : IPlatformScheduler
             await _terminalService.ExecuteCommandAsync(
                 command,
                 cancellationToken,
-                isAdmin: true,
-                commandTimeout: CommandTimeout);
+                throwOnError: true,
+                timeout: CommandTimeout);
         }
         catch (Exception ex)
         {

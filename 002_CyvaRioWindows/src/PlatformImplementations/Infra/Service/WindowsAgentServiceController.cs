@@ -109,7 +109,7 @@ internal sealed class WindowsAgentServiceController : IAgentServiceController
         try
         {
             await _terminalService.ExecuteCommandAsync("schtasks /Delete /TN \"CyvaRioRestart\" /F",
-                CancellationToken.None, raiseOnError: false, timeout: StatusTimeout);
+                CancellationToken.None, throwOnError: false, timeout: StatusTimeout);
         }
         catch (Exception ex)
         {

@@ -400,9 +400,9 @@ public sealed partial class IotConnect : IotBase, IIotConnect, IAsyncDisposable
             if (!semaphoreAcquired) return ConnectionHealth.Idle;
             if (_stopRequested || !_subscribed || _mqttClient?.IsConnected != true)
             {
-                // Host-triggered checks do not hurry the reconnect backoff; other reasons cut the
-                // wait short.
-                if (!_stopRequested && reason != ConnectionCheckReason.Host) WakeReconnectBackoff();
+                // Periodic checks do not hurry the reconnect backoff; a network change or resume cuts
+                // the wait short.
+                if (!_stopRequested && reason != ConnectionCheckReason.Periodic) WakeReconnectBackoff();
                 return ConnectionHealth.Idle;
             }
 

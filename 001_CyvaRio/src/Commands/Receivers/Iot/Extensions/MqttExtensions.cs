@@ -8,7 +8,7 @@ public static class MqttExtensions
     /// <summary>
     /// Decodes the payload as UTF-8; an empty payload gives an empty string.
     /// </summary>
-    public static (string topic, string message) GetTopicAndMessage(MqttApplicationMessage message)
+    public static (string topic, string message) GetTopicAndMessage(this MqttApplicationMessage message)
     {
         var topic = message.Topic;
         var payloadReadOnly = message.Payload; // ReadOnlySequence<byte>
