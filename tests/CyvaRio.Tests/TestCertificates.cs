@@ -1,0 +1,65 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace CyvaRio.Tests;
+
+/// <summary>
+/// A test CA and the certificates it issues, and a server certificate for localhost that is trusted
+/// as its own root (a root is not checked for revocation).
+/// </summary>
+internal static class TestCertificates
+{
+    private static readonly Lazy<X509Certificate2> LazyCa = new(() => CreateCa("CyvaRio test CA"));
+    private static readonly Lazy<X509Certificate2> LazyLocalhost = new(CreateTrustedLocalhost);
+
+    public static X509Certificate2 Ca => LazyCa.Value;
+
+    public static X509Certificate2 Localhost => LazyLocalhost.Value;
+
+    private const string TrustFolder = "/tmp/cyvario-tests-trust";
+
+    public static X509Certificate2 Issue(string commonName)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.2")], false));
+
+        using var certificate = request.Create(Ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30),
+            RandomNumberGenerator.GetBytes(16));
+        return X509CertificateLoader.LoadPkcs12(certificate.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), null);
+    }
+
+    public static byte[] SelfSignedPfx(string commonName)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return certificate.Export(X509ContentType.Pfx);
+    }
+
+    private static X509Certificate2 CreateCa(string commonName)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={commonName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));
+    }
+
+    private static X509Certificate2 CreateTrustedLocalhost()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));
+        var localhost = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+
+        // test.runsettings adds this folder to the trusted certificate folders of the test process.
+        Directory.CreateDirectory(TrustFolder);
+        File.WriteAllText(Path.Combine(TrustFolder, "localhost.pem"), localhost.ExportCertificatePem());
+        return localhost;
+    }
+}
