@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace CyvaRio.Tests;
 
 /// <summary>
-/// A test CA and the certificates it issues, and a server certificate for localhost that is trusted
+/// A test CA and the certificates it issues, and a server certificate for localhost and the agent API hosts that is trusted
 /// as its own root (a root is not checked for revocation).
 /// </summary>
 internal static class TestCertificates
@@ -52,6 +52,8 @@ internal static class TestCertificates
         var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
+        names.AddDnsName("agent-api.production.example");
+        names.AddDnsName("agent-api.stage.example");
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));

@@ -63,6 +63,7 @@ static class Mapper
             },
             RecurringCommands = MapRecurringCommands(response.RecurringCommands),
             Token = response.Token,
+            LogVerbosity = response.LogVerbosity,
             CustomerId = response.CustomerId,
             FolderId = response.FolderId,
             IotWatchdogEnabled = response.IotWatchdogEnabled,

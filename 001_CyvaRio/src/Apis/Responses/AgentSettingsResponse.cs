@@ -18,6 +18,8 @@ public class AgentSettingsResponse
 
     public string Token { get; set; }
 
+    public string LogVerbosity { get; set; }
+
     public long? CustomerId { get; set; }
 
     public long? FolderId { get; set; }

@@ -27,6 +27,8 @@ public class AgentSyncDataDto:IAgentDataDto
 
    public string Token { get; set; } = default!;
 
+   public string LogVerbosity { get; set; } = default!;
+
    public long? CustomerId { get; set; }
 
    public long? FolderId { get;  set; }

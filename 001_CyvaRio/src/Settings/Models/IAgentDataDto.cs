@@ -18,6 +18,7 @@ public interface IAgentDataDto
     string Environment { get; }
 
     string Token { get; set; }
+    string LogVerbosity { get; }
     long? CustomerId { get; }
     long? FolderId { get; }
     /// <summary>

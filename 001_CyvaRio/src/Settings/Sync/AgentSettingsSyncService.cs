@@ -89,6 +89,7 @@ namespace CyvaRio.Settings.Sync
                 PubNubSettings = agentDataDto.PubNubSettings,
                 CommandsSignaturePublicKey = agentDataDto.CommandsSignaturePublicKey,
                 Environment = agentDataDto.Environment,
+                LogVerbosity = agentDataDto.LogVerbosity,
                 CustomerId = agentDataDto.CustomerId,
                 FolderId = agentDataDto.FolderId,
                 IotWatchdogEnabled = agentDataDto.IotWatchdogEnabled,
