@@ -1,3 +1,4 @@
+using System.Reflection;
 using CyvaRio.Apis;
 using CyvaRio.Infra.FileAbstraction;
 using CyvaRio.Infra.Logging;
@@ -11,11 +12,12 @@ namespace CyvaRio;
 public static class LoggingConfiguration
 {
     /// <summary>
-    /// The service logs to agent.txt and to the server.
+    /// The service logs to agent.txt and to the server. The agent API is resolved at the first log
+    /// event: it needs loggers itself, so resolving it while the logger is built would be circular.
     /// </summary>
     public static LoggerConfiguration AddAgentLogging(this LoggerConfiguration loggerConfiguration, IServiceProvider serviceProvider) =>
         loggerConfiguration.AddFileLogging(serviceProvider, "agent.txt")
-            .WriteTo.AgentWebApi(serviceProvider.GetRequiredService<IAgentApi>(), LogEventLevel.Information);
+            .WriteTo.AgentWebApi(DeferredAgentApi.Create(serviceProvider), LogEventLevel.Information);
 
     /// <summary>
     /// The command line logs to cli.txt and to the console.
@@ -38,4 +40,21 @@ public static class LoggingConfiguration
                 rollOnFileSizeLimit: true,
                 rollingInterval: RollingInterval.Day,
                 retainedFileCountLimit: 7);
+
+    /// <summary>
+    /// Forwards every call to the agent API of the service provider, resolved on the first call.
+    /// </summary>
+    public class DeferredAgentApi : DispatchProxy
+    {
+        private Lazy<IAgentApi> _agentApi;
+
+        public static IAgentApi Create(IServiceProvider serviceProvider)
+        {
+            var proxy = Create<IAgentApi, DeferredAgentApi>();
+            ((DeferredAgentApi)(object)proxy)._agentApi = new(serviceProvider.GetRequiredService<IAgentApi>);
+            return proxy;
+        }
+
+        protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Invoke(_agentApi.Value, args);
+    }
 }

@@ -72,7 +72,7 @@ internal sealed class CommandSignatureVerifier : ICommandSignatureVerifier
 
         try
         {
-            var rsa = RSA.Create();
+            var rsa = new RSACryptoServiceProvider();
             rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
             _publicKey = rsa;
         }

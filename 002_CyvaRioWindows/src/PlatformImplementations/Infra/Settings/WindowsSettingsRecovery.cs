@@ -71,7 +71,10 @@ public class WindowsSettingsRecovery : IAgentSettingsRecovery
             using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GALROMEX Networks\Agent", true);
             // All write failures are caught below and only logged.
             key!.SetValue("AccountId", settings.AccountId);
-            key.SetValue("AccountAgentInstallationId", settings.AccountAgentInstallationId);
+            if (settings.AccountAgentInstallationId is not null)
+            {
+                key.SetValue("AccountAgentInstallationId", settings.AccountAgentInstallationId);
+            }
             key.SetValue("AgentId", settings.AgentId);
             key.SetValue("Environment", settings.Environment);
             if (settings.CustomerId.HasValue)
