@@ -1,3 +1,4 @@
+using CyvaRio.Commands.Execution.Package.Download;
 using CyvaRio.Commands.Execution.Package.Run;
 using CyvaRio.Infra.FileAbstraction;
 using Microsoft.Extensions.DependencyInjection;
@@ -40,5 +41,71 @@ public class PackageCommandTests
 
         Assert.False(Directory.Exists(Path.Combine(agent.Get<IFileLocations>().Packages, "BadPackage")));
         Assert.Empty(agent.Get<IPackageExecutionTracker>().GetExecutions("BadPackage"));
+    }
+
+    [Fact]
+    public async Task PackageCommand_ForAVersionAlreadyDeployed_IsNotDownloadedAgain()
+    {
+        var zip = TestPackages.MakeZip("Again", "1.0.0");
+        var packageHost = new PackageHost(new() { [TestPackages.DownloadHost + "Again.zip"] = zip });
+        using var agent = new TestAgent(configure: services =>
+            services.AddHttpClient("PackageDownloader").ConfigurePrimaryHttpMessageHandler(() => packageHost));
+        await TestPackages.WriteSettings(agent, Guid.NewGuid());
+
+        await TestPackages.Command(agent, "Again", "1.0.0", zip).Execute();
+        var second = TestPackages.Command(agent, "Again", "1.0.0", zip);
+        second.RunArguments = "second";
+        await second.Execute();
+
+        var ran = await TestPackages.WaitForFile(Path.Combine(agent.Get<IFileLocations>().Packages, "Again", "ran.txt"), TimeSpan.FromSeconds(10));
+        Assert.True(await Eventually.True(() => File.ReadAllText(Path.Combine(agent.Get<IFileLocations>().Packages, "Again", "ran.txt")).Contains("second")), ran);
+        Assert.Equal(1, packageHost.Requests);
+    }
+
+    [Fact]
+    public async Task StagedZip_IsDeployedWithoutADownloadWhileItIsValid_AndReplacedByADownloadWhenNot()
+    {
+        var zip = TestPackages.MakeZip("Staged", "1.0.0");
+        var packageHost = new PackageHost(new() { [TestPackages.DownloadHost + "Staged.zip"] = zip });
+        using var agent = new TestAgent(configure: services =>
+            services.AddHttpClient("PackageDownloader").ConfigurePrimaryHttpMessageHandler(() => packageHost));
+        await TestPackages.WriteSettings(agent, Guid.NewGuid());
+        var cache = agent.Get<IStagedPackageCache>();
+
+        var staged = TestPackages.Command(agent, "Staged", "1.0.0", zip);
+        await cache.Save(staged, zip);
+        await staged.Execute();
+
+        Assert.Equal(0, packageHost.Requests);
+        Assert.True(File.Exists(Path.Combine(agent.Get<IFileLocations>().Packages, "Staged", "Staged.exe")));
+        Assert.Null(await cache.TryGetValid(staged));
+
+        var corrupted = TestPackages.Command(agent, "Staged", "1.0.1", zip);
+        await cache.Save(corrupted, [1, 2, 3]);
+        Assert.Null(await cache.TryGetValid(corrupted));
+        await corrupted.Execute();
+
+        Assert.Equal(1, packageHost.Requests);
+    }
+
+    [Fact]
+    public async Task FailedDownload_IsNotRetriedWithinAnHour_UnlessTheCommandComesFromTheServer()
+    {
+        var packageHost = new PackageHost(new());
+        using var agent = new TestAgent(configure: services =>
+            services.AddHttpClient("PackageDownloader").ConfigurePrimaryHttpMessageHandler(() => packageHost)
+                .ConfigureHttpClient(client => client.Timeout = TimeSpan.FromSeconds(5)));
+        await TestPackages.WriteSettings(agent, Guid.NewGuid());
+        var zip = TestPackages.MakeZip("Missing", "1.0.0");
+
+        var recurring = TestPackages.Command(agent, "Missing", "1.0.0", zip);
+        recurring.IsFromGui = false;
+        await recurring.Execute();
+        var attempts = packageHost.Requests;
+        await recurring.Execute();
+        Assert.Equal(attempts, packageHost.Requests);
+
+        await TestPackages.Command(agent, "Missing", "1.0.0", zip).Execute();
+        Assert.True(packageHost.Requests > attempts);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CyvaRio.Infra.FileAbstraction;
 using CyvaRio.Infra.Service;
 using CyvaRio.Infra.Terminal;
@@ -9,6 +8,7 @@ using CyvaRio.Windows;
 using CyvaRio.Windows.PlatformImplementations.Infra.Msi;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Serilog;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -20,16 +20,26 @@ namespace CyvaRio.Tests;
 /// </summary>
 internal sealed class TestAgent : IDisposable
 {
-    public string BasePath { get; } = Directory.CreateTempSubdirectory("cyvario-").FullName;
+    public string BasePath { get; }
     public FakeV1Settings V1Settings { get; } = new();
     public FakeRecovery Recovery { get; } = new();
     public FakeServiceController ServiceController { get; } = new();
     public IHost Host { get; }
     public IServiceProvider Services => Host.Services;
 
-    public TestAgent(string[] args = null, bool isCli = true, Action<IServiceCollection> configure = null)
+    /// <param name="basePath">The folder of an earlier agent, to start again over what it left.</param>
+    /// <param name="withLogging">Logs the way the service does, to its log file and the agent API.</param>
+    public TestAgent(string[] args = null, bool isCli = true, Action<IServiceCollection> configure = null,
+        string basePath = null, bool withLogging = false)
     {
-        Host = new HostBuilder().ConfigureServices(services =>
+        BasePath = basePath ?? Directory.CreateTempSubdirectory("cyvario-").FullName;
+        var hostBuilder = new HostBuilder();
+        if (withLogging)
+        {
+            hostBuilder.UseSerilog((_, serviceProvider, log) => log.AddAgentLogging(serviceProvider));
+        }
+
+        Host = hostBuilder.ConfigureServices(services =>
         {
             services.AddLogging();
             services.AddAgent(args ?? [], isCli);
@@ -47,10 +57,16 @@ internal sealed class TestAgent : IDisposable
 
     public T Get<T>() => Services.GetRequiredService<T>();
 
+    /// <summary>
+    /// Disposes the agent; its folder stays for an agent started again over it.
+    /// </summary>
+    public void Stop() => Host.Dispose();
+
     public void Dispose()
     {
         Host.Dispose();
-        Directory.Delete(BasePath, true);
+        if (Directory.Exists(BasePath))
+            Directory.Delete(BasePath, true);
     }
 
     private sealed class FixedBasePath(string basePath) : IBasePathProvider
