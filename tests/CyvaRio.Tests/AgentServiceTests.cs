@@ -65,7 +65,7 @@ public class AgentServiceTests
         detector.Start();
         await clock.WaitForSteps(3);
         clock.JumpOnNextStep(TimeSpan.FromMinutes(30));
-        await clock.WaitForSteps(6);
+        await clock.WaitForSteps(clock.Steps + 2);
 
         Assert.Equal(1, resumed.Count);
 
@@ -92,6 +92,8 @@ public class AgentServiceTests
         public DateTimeOffset GetLocalTime() => _now;
 
         public void JumpOnNextStep(TimeSpan jump) => _jump = jump;
+
+        public int Steps => _steps;
 
         public Task WaitForSteps(int steps) => Eventually.True(() => _steps >= steps);
 

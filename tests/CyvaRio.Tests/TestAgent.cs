@@ -65,8 +65,18 @@ internal sealed class TestAgent : IDisposable
     public void Dispose()
     {
         Host.Dispose();
-        if (Directory.Exists(BasePath))
-            Directory.Delete(BasePath, true);
+        // A package the test started may still be writing into the folder.
+        for (var attempt = 0; Directory.Exists(BasePath) && attempt < 10; attempt++)
+        {
+            try
+            {
+                Directory.Delete(BasePath, true);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(200);
+            }
+        }
     }
 
     private sealed class FixedBasePath(string basePath) : IBasePathProvider

@@ -46,8 +46,23 @@ internal static class TestCertificates
         return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));
     }
 
+    /// <summary>
+    /// Made before any test runs, since the process reads its trusted certificates once, at the
+    /// first TLS handshake; kept for later runs for the same reason.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void TrustLocalhost() => _ = LazyLocalhost.Value;
+
     private static X509Certificate2 CreateTrustedLocalhost()
     {
+        var pfxPath = Path.Combine(TrustFolder, "localhost.pfx");
+        if (File.Exists(pfxPath))
+        {
+            var kept = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
+            if (kept.NotAfter > DateTime.Now.AddDays(1))
+                return kept;
+        }
+
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
@@ -57,11 +72,11 @@ internal static class TestCertificates
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));
-        var localhost = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
 
         // test.runsettings adds this folder to the trusted certificate folders of the test process.
         Directory.CreateDirectory(TrustFolder);
-        File.WriteAllText(Path.Combine(TrustFolder, "localhost.pem"), localhost.ExportCertificatePem());
-        return localhost;
+        File.WriteAllBytes(pfxPath, created.Export(X509ContentType.Pfx));
+        File.WriteAllText(Path.Combine(TrustFolder, "localhost.pem"), created.ExportCertificatePem());
+        return X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
     }
 }
