@@ -218,18 +218,11 @@ public class Pubnub
         {
             try
             {
-                var url = $"{BaseUrl}/v2/subscribe/{Uri.EscapeDataString(PNConfig.SubscribeKey)}/{ChannelsPath(channels)}/0" +
-                          $"?tt={timetoken}&uuid={Uri.EscapeDataString(PNConfig.UserId.ToString())}&heartbeat={PNConfig.PresenceTimeout}";
-                Log(PubnubLogLevel.Trace, $"Subscribe request: {url}");
-
-                using var response = await _httpClient.GetAsync(url, cancellationToken);
-                var body = await response.Content.ReadAsStringAsync(cancellationToken);
-                if (!response.IsSuccessStatusCode)
-                {
-                    throw new SubscribeFailedException((int)response.StatusCode, body);
-                }
-
-                using var document = JsonDocument.Parse(body);
+                // A handshake (timetoken 0) answers at once, so a connect or reconnect is known
+                // without waiting for a message; after a reconnect the subscribe goes on from the
+                // last timetoken, so what was published meanwhile still arrives.
+                var (statusCode, envelope) = await SubscribeRequestAsync(channels, connected ? timetoken : "0", cancellationToken);
+                using var document = envelope;
                 var nextTimetoken = document.RootElement.GetProperty("t").GetProperty("t").GetString();
 
                 if (!connected)
@@ -239,10 +232,14 @@ public class Pubnub
                     NotifyStatus(new PNStatus
                     {
                         Category = failures > 0 ? PNStatusCategory.PNReconnectedCategory : PNStatusCategory.PNConnectedCategory,
-                        StatusCode = (int)response.StatusCode,
+                        StatusCode = statusCode,
                         Operation = PNOperationType.PNSubscribeOperation
                     });
                     failures = 0;
+                    if (timetoken != "0")
+                    {
+                        continue;
+                    }
                 }
 
                 if (document.RootElement.TryGetProperty("m", out var messages))
@@ -295,6 +292,23 @@ public class Pubnub
                 }
             }
         }
+    }
+
+    private async Task<(int StatusCode, JsonDocument Envelope)> SubscribeRequestAsync(string[] channels, string timetoken,
+        CancellationToken cancellationToken)
+    {
+        var url = $"{BaseUrl}/v2/subscribe/{Uri.EscapeDataString(PNConfig.SubscribeKey)}/{ChannelsPath(channels)}/0" +
+                  $"?tt={timetoken}&uuid={Uri.EscapeDataString(PNConfig.UserId.ToString())}&heartbeat={PNConfig.PresenceTimeout}";
+        Log(PubnubLogLevel.Trace, $"Subscribe request: {url}");
+
+        using var response = await _httpClient.GetAsync(url, cancellationToken);
+        var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new SubscribeFailedException((int)response.StatusCode, body);
+        }
+
+        return ((int)response.StatusCode, JsonDocument.Parse(body));
     }
 
     private TimeSpan ReconnectDelay(int failures) => PNConfig.ReconnectionPolicy == PNReconnectionPolicy.EXPONENTIAL

@@ -23,6 +23,7 @@ builder.Services.AddSingleton(state);
 var app = builder.Build();
 AgentApiRoutes.Map(app, state);
 OperatorRoutes.Map(app, state);
+PubNubRoutes.Map(app, state);
 app.MapGet("/packages/{file}", (string file) =>
 {
     var path = Path.Combine(state.DownloadsFolder, Path.GetFileName(file));

@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace CyvaRio.Tests;
 
 /// <summary>
-/// A test CA and the certificates it issues, and a server certificate for localhost and the agent API hosts that is trusted
+/// A test CA and the certificates it issues, and a server certificate for localhost, the agent API hosts and PubNub's that is trusted
 /// as its own root (a root is not checked for revocation).
 /// </summary>
 internal static class TestCertificates
@@ -17,6 +17,8 @@ internal static class TestCertificates
     public static X509Certificate2 Localhost => LazyLocalhost.Value;
 
     private const string TrustFolder = "/tmp/cyvario-tests-trust";
+
+    private static readonly string[] HostNames = ["localhost", "agent-api.production.example", "agent-api.stage.example", "ps.pndsn.com"];
 
     public static X509Certificate2 Issue(string commonName)
     {
@@ -59,16 +61,15 @@ internal static class TestCertificates
         if (File.Exists(pfxPath))
         {
             var kept = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
-            if (kept.NotAfter > DateTime.Now.AddDays(1))
+            if (kept.NotAfter > DateTime.Now.AddDays(1) && HostNames.All(hostName => kept.MatchesHostname(hostName)))
                 return kept;
         }
 
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
-        names.AddDnsName("localhost");
-        names.AddDnsName("agent-api.production.example");
-        names.AddDnsName("agent-api.stage.example");
+        foreach (var hostName in HostNames)
+            names.AddDnsName(hostName);
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(60));
