@@ -1,5 +1,6 @@
 // Stand-in for the servers the CyvaRio agent talks to, which cannot be had here: the agent API
-// server, PubNub's subscribe server, the IoT MQTT broker and the package download host. It keeps
+// server, PubNub's subscribe server, the IoT MQTT broker (MqttBroker.cs, on 8883) and the package
+// download host. It keeps
 // its state in the folder it is given, makes its own CA and a server certificate for the host
 // names the agent uses, and signs the commands it hands out with its own key, whose public key it
 // puts in the settings it serves. Operator routes (under /operator) read and change that state.
@@ -20,10 +21,27 @@ builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhostHttps(certificate));
 builder.Services.AddSingleton(state);
 
+var broker = new MqttBroker(state, certificate);
+await broker.Start();
+
 var app = builder.Build();
 AgentApiRoutes.Map(app, state);
 OperatorRoutes.Map(app, state);
 PubNubRoutes.Map(app, state);
+// Body: the command's fields and "topic" (commands/<account>/<agent>, commands/<account> or commands).
+app.MapPost("/operator/mqtt/publish", async (System.Text.Json.Nodes.JsonObject body) =>
+{
+    var topic = (string)body["topic"];
+    body.Remove("topic");
+    var command = state.SignCommand(body);
+    await broker.Publish(topic, command);
+    return Results.Json(command);
+});
+app.MapPost("/operator/mqtt/restart", async () =>
+{
+    await broker.Restart();
+    return Results.Ok();
+});
 app.MapGet("/packages/{file}", (string file) =>
 {
     var path = Path.Combine(state.DownloadsFolder, Path.GetFileName(file));

@@ -21,14 +21,14 @@ internal sealed class TestBroker : IAsyncDisposable
     public ConcurrentBag<string> ConnectedClients { get; } = [];
     public Func<string, string, IEnumerable<(string Topic, string Payload)>> Replies { get; set; } = (_, _) => [];
 
-    public TestBroker()
+    public TestBroker(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null)
     {
         var options = new MqttServerOptionsBuilder()
             .WithoutDefaultEndpoint()
             .WithEncryptedEndpoint()
             .WithEncryptedEndpointPort(Port)
             .WithEncryptedEndpointBoundIPAddress(IPAddress.Loopback)
-            .WithEncryptionCertificate(TestCertificates.Localhost)
+            .WithEncryptionCertificate(certificate ?? TestCertificates.Localhost)
             .WithEncryptionSslProtocol(SslProtocols.Tls12 | SslProtocols.Tls13)
             .Build();
         _server = new MqttServerFactory().CreateMqttServer(options);

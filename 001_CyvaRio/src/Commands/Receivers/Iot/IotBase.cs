@@ -387,7 +387,8 @@ namespace CyvaRio.Commands.Receivers.Iot
         /// Connects the configured client on each port the selector offers, at most
         /// <see cref="MaxPortAttemptsPerConnect"/> of them and within <see cref="ConnectWithFallbackBudget"/>
         /// in all, rebuilding the options for each port. The first port that connects is remembered as
-        /// reachable. When every port fails, an <see cref="AggregateException"/> holds each port's failure.
+        /// reachable. When every port fails, an <see cref="AggregateException"/> holds each port's failure;
+        /// when the client is torn down while it connects, there is no result (null).
         /// </summary>
         protected async Task<MqttClientConnectResult> ConnectWithPortFallbackAsync()
         {
@@ -400,17 +401,26 @@ namespace CyvaRio.Commands.Receivers.Iot
             foreach (var port in ports)
             {
                 BuildMqttClientOptions(_clientId, _currentCertificate, _tcpServer, port);
+                var client = _mqttClient;
 
                 try
                 {
                     using var cts = CreateNetworkOperationCts(budgetCts.Token);
-                    var result = await _mqttClient.ConnectAsync(_mqttClientOptions, cts.Token);
+                    var result = await client.ConnectAsync(_mqttClientOptions, cts.Token);
                     _portSelector.RecordReachablePort(port);
                     _logger.LogInformation("IoT connected to {Server} on port {Port} ({Caller})", _tcpServer, port, _callerType);
                     return result;
                 }
                 catch (Exception ex) when (!_applicationLifetime.ApplicationStopping.IsCancellationRequested)
                 {
+                    // The connected handlers may finish their work and tear the client down before
+                    // the connect returns; then there is nothing left to connect and no result.
+                    if (!ReferenceEquals(client, _mqttClient))
+                    {
+                        _logger.LogDebug(ex, "IoT client was torn down while connecting ({Caller})", _callerType);
+                        return null;
+                    }
+
                     _logger.LogDebug(ex, "IoT connect to {Server} on port {Port} failed ({Caller})", _tcpServer, port, _callerType);
                     failures.Add(ex);
 
