@@ -1,8 +1,9 @@
 // Part of the stand-in servers (see Program.cs): the IoT MQTT broker on 8883, TLS under the stand-in's
 // certificate, without asking for a client certificate. It answers AWS IoT fleet provisioning the
 // way the agent's IotProvision expects, carries the commands/... topics, and lets the operator
-// publish a command (signed like the queued ones), restart the broker, and have provisioning
-// rejected (setting "iotProvisioning": "reject").
+// publish a command (signed like the queued ones), restart the broker, have provisioning rejected
+// (setting "iotProvisioning": "reject") and have the restarted broker show a certificate no CA
+// issued (setting "iotBrokerCertificate": "untrusted").
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Authentication;
@@ -36,9 +37,9 @@ internal sealed class MqttBroker
             .WithoutDefaultEndpoint()
             .WithEncryptedEndpoint()
             .WithEncryptedEndpointBoundIPAddress(IPAddress.Loopback)
-            .WithEncryptedEndpointBoundIPV6Address(IPAddress.IPv6Loopback)
+            .WithEncryptedEndpointBoundIPV6Address(IPAddress.None)
             .WithEncryptedEndpointPort(8883)
-            .WithEncryptionCertificate(_certificate)
+            .WithEncryptionCertificate((string)_state.Settings["iotBrokerCertificate"] == "untrusted" ? Untrusted() : _certificate)
             .WithEncryptionSslProtocol(SslProtocols.Tls12 | SslProtocols.Tls13)
             .Build();
         _server = new MqttServerFactory().CreateMqttServer(options);
@@ -64,6 +65,15 @@ internal sealed class MqttBroker
             return Task.CompletedTask;
         };
         await _server.StartAsync();
+    }
+
+    private static X509Certificate2 Untrusted()
+    {
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        var request = new CertificateRequest("CN=iot-broker.production.example", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 
     public async Task Restart()
