@@ -75,7 +75,6 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IV1AgentEncryption, V1AgentEncryption>();
         services.AddSingleton<ISha1Hash, Base64Sha1Hash>();
         services.AddSingleton<ISha1Hash, HexadecimalSha1Hash>();
-        services.AddSingleton<ISha256Hash, Base64Sha256Hash>();
         services.AddSingleton<IEnvironmentVariableProvider, EnvironmentVariableProvider>();
         services.AddSingleton<IProxySettings, ProxySettings>();
         services.AddSingleton<IManifestResourceProvider, ManifestResourceProvider>();

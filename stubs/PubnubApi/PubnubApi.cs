@@ -16,8 +16,7 @@ public class UserId(string id)
 public enum PNReconnectionPolicy
 {
     NONE,
-    LINEAR,
-    EXPONENTIAL
+    LINEAR
 }
 
 public enum PubnubLogLevel
@@ -33,15 +32,13 @@ public enum PubnubLogLevel
 public enum PNHeartbeatNotificationOption
 {
     None,
-    Failures,
-    All
+    Failures
 }
 
 public enum PNStatusCategory
 {
     PNConnectedCategory,
     PNReconnectedCategory,
-    PNDisconnectedCategory,
     PNNetworkIssuesCategory,
     PNUnexpectedDisconnectCategory,
     PNBadRequestCategory,
@@ -50,8 +47,7 @@ public enum PNStatusCategory
 
 public enum PNOperationType
 {
-    PNSubscribeOperation,
-    PNUnsubscribeOperation
+    PNSubscribeOperation
 }
 
 public class Proxy(Uri uri)
@@ -103,7 +99,6 @@ public class PNMessageResult<T>
 {
     public T Message { get; init; }
     public string Channel { get; init; }
-    public long Timetoken { get; init; }
 }
 
 public class PNPresenceEventResult
@@ -140,7 +135,6 @@ public class Pubnub
     // The server holds a subscribe request open for up to 280 seconds.
     private static readonly TimeSpan SubscribeRequestTimeout = TimeSpan.FromSeconds(310);
     private static readonly TimeSpan LinearReconnectDelay = TimeSpan.FromSeconds(3);
-    private static readonly TimeSpan MaxExponentialReconnectDelay = TimeSpan.FromSeconds(150);
 
     private readonly List<SubscribeCallbackExt> _listeners = [];
     private readonly HttpClient _httpClient;
@@ -246,7 +240,7 @@ public class Pubnub
                 {
                     foreach (var message in messages.EnumerateArray())
                     {
-                        NotifyMessage(message, nextTimetoken);
+                        NotifyMessage(message);
                     }
                 }
 
@@ -284,7 +278,7 @@ public class Pubnub
 
                 try
                 {
-                    await Task.Delay(ReconnectDelay(failures), cancellationToken);
+                    await Task.Delay(LinearReconnectDelay, cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -311,19 +305,14 @@ public class Pubnub
         return ((int)response.StatusCode, JsonDocument.Parse(body));
     }
 
-    private TimeSpan ReconnectDelay(int failures) => PNConfig.ReconnectionPolicy == PNReconnectionPolicy.EXPONENTIAL
-        ? TimeSpan.FromSeconds(Math.Min(Math.Pow(2, failures), MaxExponentialReconnectDelay.TotalSeconds))
-        : LinearReconnectDelay;
-
-    private void NotifyMessage(JsonElement envelope, string timetoken)
+    private void NotifyMessage(JsonElement envelope)
     {
         var payload = envelope.GetProperty("d");
         var result = new PNMessageResult<object>
         {
             // A published string arrives as the string itself, anything else as its JSON text.
             Message = payload.ValueKind == JsonValueKind.String ? payload.GetString() : payload.GetRawText(),
-            Channel = envelope.TryGetProperty("c", out var channel) ? channel.GetString() : null,
-            Timetoken = long.TryParse(timetoken, out var parsed) ? parsed : 0
+            Channel = envelope.TryGetProperty("c", out var channel) ? channel.GetString() : null
         };
 
         ForEachListener(listener => listener.Message(this, result));

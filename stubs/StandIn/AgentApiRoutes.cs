@@ -69,16 +69,5 @@ internal static class AgentApiRoutes
             state.Record("trace", request);
             return Results.Ok();
         });
-        agent.MapGet("/relations", () =>
-        {
-            var settings = state.Settings;
-            return Results.Json(new { customerId = (long?)settings["customerId"] ?? 0, folderId = (long?)settings["folderId"] });
-        });
-        agent.MapGet("/{agentId}/account", (string agentId) =>
-        {
-            var starting = state.RecordSnapshot["starting"]?.AsArray().LastOrDefault(entry =>
-                string.Equals((string)entry!["body"]?["agentId"], agentId, StringComparison.OrdinalIgnoreCase));
-            return starting is null ? Results.NotFound() : Results.Json((string)starting["body"]!["accountId"]);
-        });
     }
 }
