@@ -1,6 +1,7 @@
 using CyvaRio.Apis;
 using CyvaRio.Cli;
 using CyvaRio.Infra.Encryption;
+using CyvaRio.Infra.FileAbstraction;
 using CyvaRio.Infra.Scheduling;
 using CyvaRio.Settings;
 using CyvaRio.Settings.Repository;
@@ -105,11 +106,15 @@ public class CliTests
     }
 
     [Fact]
-    public async Task NewAgentId_WritesANewIdentity_WhileTheServiceIsStopped()
+    public async Task NewAgentId_WritesANewIdentity_WhileTheServiceIsStopped_AndStopsThePackagesOfTheOldOne()
     {
         using var agent = new TestAgent(["new-agent-id"]);
         var oldAgentId = Guid.NewGuid();
         await TestPackages.WriteSettings(agent, oldAgentId);
+        var packageFolder = Directory.CreateDirectory(Path.Combine(agent.Get<IFileLocations>().Packages, "OldIdentityTool")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(packageFolder, "OldIdentityTool"), "#!/bin/sh\nsleep 60\n");
+        File.SetUnixFileMode(Path.Combine(packageFolder, "OldIdentityTool"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var packageProcess = System.Diagnostics.Process.Start(Path.Combine(packageFolder, "OldIdentityTool"));
 
         var (exitCode, _) = await Run(agent);
 
@@ -119,6 +124,8 @@ public class CliTests
         Assert.NotEqual(oldAgentId.ToString(), newAgentId);
         Assert.Equal(newAgentId, agent.V1Settings.Settings.AgentId);
         Assert.Equal(["stop", "start"], agent.ServiceController.Calls);
+        Assert.True(packageProcess.HasExited);
+        Assert.False(Directory.Exists(packageFolder));
     }
 
     [Fact]

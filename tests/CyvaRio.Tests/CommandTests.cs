@@ -116,6 +116,59 @@ public class CommandTests : IDisposable
         Assert.True(await Eventually.True(() => _agentApi.Count(nameof(IAgentApi.PendingCommandsPolling)) > polls));
     }
 
+    private static CommandDto QueuedPackage(string args, byte[] zip)
+    {
+        var queued = Signed("Package", args);
+        queued.WindowsPackageVersion = "1.0.0";
+        queued.WindowsDownloadUrl = TestPackages.DownloadHost + "Queued.zip";
+        queued.WindowsChecksum = TestPackages.HexSha1(zip);
+        queued.ShouldEnqueue = true;
+        queued.SleepBeforeNextCommandSeconds = 0;
+        return queued;
+    }
+
+    [Fact]
+    public async Task OrderedCommand_ThatFails_DoesNotStopTheCommandsQueuedAfterIt()
+    {
+        var zip = TestPackages.MakeZip("Queued", "1.0.0");
+        var packageHost = new PackageHost(new() { [TestPackages.DownloadHost + "Queued.zip"] = zip });
+        using var agent = new TestAgent(isCli: false, configure: services =>
+        {
+            services.AddSingleton<IAgentApi>(_agentApi);
+            services.AddHttpClient("PackageDownloader").ConfigurePrimaryHttpMessageHandler(() => packageHost);
+        });
+        await WriteSignedSettings(agent);
+        await agent.Get<IOrderedCommandsService>().Handle(new AgentStartingEvent());
+
+        // The first command names no package, so running it throws.
+        await agent.Get<IReceivedCommandsHandler>().Handle([
+            QueuedPackage("""[null,"Queued.exe","false","first"]""", zip),
+            QueuedPackage("""["Queued","Queued.exe","false","second"]""", zip)]);
+
+        var ran = await TestPackages.WaitForFile(Path.Combine(agent.Get<IFileLocations>().Packages, "Queued", "ran.txt"), TimeSpan.FromSeconds(10));
+        Assert.EndsWith("second", ran?.Trim());
+    }
+
+    [Fact]
+    public async Task OrderedQueue_ThatCannotBeSaved_FailsTheCall_AndStaysUsable()
+    {
+        await WriteSignedSettings(_agent);
+        var repository = _agent.Get<IOrderedCommandsRepository>();
+        var parser = _agent.Get<ICommandParser>();
+        OrderedCommand Ordered() => (OrderedCommand)parser.Parse(QueuedPackage("""["Queued","Queued.exe","false",""]""", [1]));
+        await repository.ReadAll();
+        // A folder where the queue file goes: every write of the queue fails.
+        var queueFile = Directory.CreateDirectory(Path.Combine(_agent.Get<IFileLocations>().Data, "OrderedCommands.txt")).FullName;
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => repository.Append(Ordered()).AsTask());
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => repository.Remove(Ordered()).AsTask().WaitAsync(TimeSpan.FromSeconds(30)));
+
+        Directory.Delete(queueFile);
+        var saved = Ordered();
+        await repository.Append(saved).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains(saved.Id, (await repository.ReadAll()).Select(command => command.Id));
+    }
+
     [Fact]
     public async Task OrderedCommand_StillQueuedWhenTheAgentStops_RunsWhenItStartsAgain()
     {
@@ -129,12 +182,7 @@ public class CommandTests : IDisposable
 
         var before = new TestAgent(isCli: false, configure: Configure);
         await WriteSignedSettings(before);
-        var queued = Signed("Package", """["Queued","Queued.exe","false","from-queue"]""");
-        queued.WindowsPackageVersion = "1.0.0";
-        queued.WindowsDownloadUrl = TestPackages.DownloadHost + "Queued.zip";
-        queued.WindowsChecksum = TestPackages.HexSha1(zip);
-        queued.ShouldEnqueue = true;
-        queued.SleepBeforeNextCommandSeconds = 1;
+        var queued = QueuedPackage("""["Queued","Queued.exe","false","from-queue"]""", zip);
         // The queue is loaded at start; this agent stops before its queue runs.
         await before.Get<IOrderedCommandsRepository>().ReadAll();
         await before.Get<IReceivedCommandsHandler>().Handle(queued);

@@ -1,11 +1,14 @@
 using System.Text.Json;
 using System.Security.Cryptography.X509Certificates;
+using CyvaRio.Commands.Models;
+using CyvaRio.Commands.Receivers;
 using CyvaRio.Commands.Receivers.Iot;
 using CyvaRio.Commands.Receivers.Iot.Connect;
 using CyvaRio.Commands.Receivers.Iot.Persistence;
 using CyvaRio.Commands.Receivers.Iot.Plumbing;
 using CyvaRio.Commands.Receivers.Iot.Provisions;
 using CyvaRio.Settings;
+using CyvaRio.Settings.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -73,6 +76,20 @@ public class IotTests : IAsyncLifetime
             [$"commands/001234567890123456/{_agentId}/{Environment.MachineName}", $"commands/001234567890123456/{_agentId}", "commands/001234567890123456", "commands"],
             _broker.Subscriptions.Distinct().OrderByDescending(topic => topic.Length));
         iotConnect.Disconnect();
+    }
+
+    [Fact]
+    public async Task Pause_ThatRefusesAStartWhileItRuns_StillReconnectsWhenItIsOver()
+    {
+        await TestPackages.WriteSettings(_agent, _agentId, status: AgentStatus.Active);
+        var clientId = await SaveAgentCertificate();
+        var receiver = _agent.Services.GetServices<ICommandsReceiver>().OfType<IotReceiver>().Single();
+
+        await receiver.DisconnectAsync(TimeSpan.FromSeconds(3));
+        await receiver.Handle(new NoCommandsIntervalElapsedEvent(ReceiverType.AwsIot));
+
+        Assert.DoesNotContain(clientId, _broker.ConnectedClients);
+        Assert.True(await Eventually.True(() => _broker.ConnectedClients.Contains(clientId), 20));
     }
 
     [Fact]

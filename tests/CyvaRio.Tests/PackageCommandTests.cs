@@ -1,6 +1,8 @@
 using CyvaRio.Commands.Execution.Package.Download;
 using CyvaRio.Commands.Execution.Package.Run;
+using CyvaRio.Infra.DirectoryAbstraction;
 using CyvaRio.Infra.FileAbstraction;
+using CyvaRio.Infra.PackagesRuntime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CyvaRio.Tests;
@@ -41,6 +43,41 @@ public class PackageCommandTests
 
         Assert.False(Directory.Exists(Path.Combine(agent.Get<IFileLocations>().Packages, "BadPackage")));
         Assert.Empty(agent.Get<IPackageExecutionTracker>().GetExecutions("BadPackage"));
+    }
+
+    [Fact]
+    public async Task NewVersion_ThatCannotBeMovedIntoPlace_LeavesThePreviousVersionDeployed()
+    {
+        var previous = TestPackages.MakeZip("Locked", "1.0.0");
+        var next = TestPackages.MakeZip("Locked", "2.0.0");
+        var packageHost = new PackageHost(new() { [TestPackages.DownloadHost + "Locked.zip"] = previous });
+        var directory = new LockableFolders();
+        using var agent = new TestAgent(configure: services =>
+        {
+            services.AddHttpClient("PackageDownloader").ConfigurePrimaryHttpMessageHandler(() => packageHost);
+            services.AddSingleton<IDirectory>(directory);
+        });
+        await TestPackages.WriteSettings(agent, Guid.NewGuid());
+        await TestPackages.Command(agent, "Locked", "1.0.0", previous).Execute();
+
+        // A file of the staged package is in use, so it cannot be moved into place.
+        directory.LockedFolder = Path.Combine(agent.Get<IFileLocations>().PackagesStaging, "Locked");
+        var staged = TestPackages.Command(agent, "Locked", "2.0.0", next);
+        await agent.Get<IStagedPackageCache>().Save(staged, next);
+        await staged.Execute();
+
+        Assert.Equal("version=1.0.0", File.ReadAllText(Path.Combine(agent.Get<IFileLocations>().Packages, "Locked", "Locked.ini")));
+    }
+
+    [Fact]
+    public void Agent_StoppedWhileThePackagesRuntimeIsBeingInstalled_ShutsDown()
+    {
+        var agent = new TestAgent(configure: services =>
+            services.AddHttpClient(Microsoft.Extensions.Options.Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => new StalledHost()));
+
+        Assert.False(agent.Get<IPackagesRuntimeManager>().TryEnsureInstalledLatestDotNetRuntime());
+
+        agent.Dispose();
     }
 
     [Fact]
@@ -107,5 +144,42 @@ public class PackageCommandTests
 
         await TestPackages.Command(agent, "Missing", "1.0.0", zip).Execute();
         Assert.True(packageHost.Requests > attempts);
+    }
+}
+
+/// <summary>
+/// The agent's folders, but moving LockedFolder fails the way it does while a file in it is in use.
+/// </summary>
+internal sealed class LockableFolders : IDirectory
+{
+    private readonly DirectoryWrap _directory = new();
+
+    public string LockedFolder { get; set; }
+
+    public bool Exists(string path) => _directory.Exists(path);
+
+    public void CreateDirectory(string path) => _directory.CreateDirectory(path);
+
+    public void Delete(string path, bool recursive) => _directory.Delete(path, recursive);
+
+    public string[] GetDirectories(string path) => _directory.GetDirectories(path);
+
+    public void Move(string sourceDirName, string destDirName)
+    {
+        if (sourceDirName == LockedFolder)
+            throw new IOException("The process cannot access the file because it is being used by another process.");
+        _directory.Move(sourceDirName, destDirName);
+    }
+}
+
+/// <summary>
+/// A download host that never answers.
+/// </summary>
+internal sealed class StalledHost : HttpMessageHandler
+{
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        await Task.Delay(Timeout.Infinite, cancellationToken);
+        return null;
     }
 }

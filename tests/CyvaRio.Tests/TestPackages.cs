@@ -4,6 +4,7 @@ using System.Text;
 using CyvaRio.Commands.Execution.Package;
 using CyvaRio.Infra.Encryption;
 using CyvaRio.Settings;
+using CyvaRio.Settings.Models;
 using CyvaRio.Settings.Repository;
 using CyvaRio.Windows.PlatformImplementations.Commands.Execution.Package;
 using ICSharpCode.SharpZipLib.Zip;
@@ -60,14 +61,16 @@ internal static class TestPackages
         return command;
     }
 
-    public static async Task<AgentSettingsDto> WriteSettings(TestAgent agent, Guid agentId, string environment = "Production")
+    public static async Task<AgentSettingsDto> WriteSettings(TestAgent agent, Guid agentId, string environment = "Production",
+        AgentStatus? status = null)
     {
         var cryptographer = new SymmetricCryptographer();
         var settings = new AgentSettingsDto
         {
             AccountId = cryptographer.Encrypt("001234567890123456"),
             AgentId = cryptographer.Encrypt(agentId.ToString()),
-            Environment = environment
+            Environment = environment,
+            Status = status
         };
         await agent.Get<IAgentSettingsRepository>().Write(settings);
         await agent.Get<IAgentSettingsManager>().Initialize();

@@ -41,10 +41,16 @@ internal class OrderedCommandsRepository : IOrderedCommandsRepository
 	public async ValueTask Append(OrderedCommand command)
 	{
 		await _semaphoreSlim.WaitAsync();
-		_repository.OrderedCommands.Add(Map(command));
-		// Every append writes the whole list, so cost grows with queue length.
-		await _fileRepositoryAccessor.Save(_repositoryPath, _repository);
-		_semaphoreSlim.Release();
+		try
+		{
+			_repository.OrderedCommands.Add(Map(command));
+			// Every append writes the whole list, so cost grows with queue length.
+			await _fileRepositoryAccessor.Save(_repositoryPath, _repository);
+		}
+		finally
+		{
+			_semaphoreSlim.Release();
+		}
 	}
 
 	[DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(OrderedCommandsRepositoryDto))]
@@ -53,10 +59,16 @@ internal class OrderedCommandsRepository : IOrderedCommandsRepository
 	public async ValueTask Remove(OrderedCommand command)
 	{
 		await _semaphoreSlim.WaitAsync();
-		// Removes every entry with the same command Id, so duplicates leave together.
-		_repository.OrderedCommands.RemoveAll(dto => dto.Command.Id == command.Id);
-		await _fileRepositoryAccessor.Save(_repositoryPath, _repository);
-		_semaphoreSlim.Release();
+		try
+		{
+			// Removes every entry with the same command Id, so duplicates leave together.
+			_repository.OrderedCommands.RemoveAll(dto => dto.Command.Id == command.Id);
+			await _fileRepositoryAccessor.Save(_repositoryPath, _repository);
+		}
+		finally
+		{
+			_semaphoreSlim.Release();
+		}
 	}
 
 	[DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(OrderedCommandsRepositoryDto))]
@@ -65,12 +77,18 @@ internal class OrderedCommandsRepository : IOrderedCommandsRepository
 	public async ValueTask<IReadOnlyList<OrderedCommand>> ReadAll()
 	{
 		await _semaphoreSlim.WaitAsync();
-		// A missing or empty file yields an empty queue instead of null.
-		_repository = await _fileRepositoryAccessor.Load<OrderedCommandsRepositoryDto>(_repositoryPath) ??
-		              new OrderedCommandsRepositoryDto() { OrderedCommands = new List<OrderedCommandDto>() };
-		_semaphoreSlim.Release();
-		// Mapping happens after the semaphore is released, from the list just loaded.
-		return _repository.OrderedCommands.Select(Map).ToList();
+		try
+		{
+			// A missing or empty file yields an empty queue instead of null.
+			_repository = await _fileRepositoryAccessor.Load<OrderedCommandsRepositoryDto>(_repositoryPath) ??
+			              new OrderedCommandsRepositoryDto() { OrderedCommands = new List<OrderedCommandDto>() };
+			// Mapped under the semaphore, so an Append or Remove cannot change the list meanwhile.
+			return _repository.OrderedCommands.Select(Map).ToList();
+		}
+		finally
+		{
+			_semaphoreSlim.Release();
+		}
 	}
 
 	/// <summary>

@@ -79,24 +79,36 @@ public class OrderedCommandsService : IOrderedCommandsService, IHandleNotificati
 				return;
 			}
 
-			if (!message.IsEligableForExecution())
+			// A command that fails is logged, and the loop goes on with the next one.
+			try
 			{
-				await RemoveNotEligibleCommandFromQueue(message);
-				continue;
+				if (!message.IsEligableForExecution())
+				{
+					await RemoveNotEligibleCommandFromQueue(message);
+					continue;
+				}
+
+				// The sleep ends early at shutdown; the command then stays queued for the next start.
+				await SleepBeforeQueuedCommandExecution(message);
+				if (_applicationStoppingToken.ApplicationStopping.IsCancellationRequested)
+				{
+					continue;
+				}
+
+				// Checked again because the sleep may push the command past its TTL.
+				if (!message.IsEligableForExecution())
+				{
+					await RemoveNotEligibleCommandFromQueue(message);
+					continue;
+				}
+
+				await ExecuteQueuedCommand(message);
+				WaitForQueuedCommandToExit(message);
 			}
-
-			// The delay ignores shutdown, so stopping can wait up to the full sleep.
-			await SleepBeforeQueuedCommandExecution(message);
-
-			// Checked again because the sleep may push the command past its TTL.
-			if (!message.IsEligableForExecution())
+			catch (Exception e)
 			{
-				await RemoveNotEligibleCommandFromQueue(message);
-				continue;
+				_logger.LogError(e, "Failed executing queued command {ID}", message.Id);
 			}
-
-			await ExecuteQueuedCommand(message);
-			WaitForQueuedCommandToExit(message);
 		}
 	}
 
@@ -114,7 +126,7 @@ public class OrderedCommandsService : IOrderedCommandsService, IHandleNotificati
 		_logger.LogDebug("Waiting {Seconds} before executing queued command {ID}", sleepBeforeNextCommand,
 			message.Id);
 
-		await _delayProvider.Delay(TimeSpan.FromSeconds(sleepBeforeNextCommand), CancellationToken.None);
+		await _delayProvider.Delay(TimeSpan.FromSeconds(sleepBeforeNextCommand), _applicationStoppingToken.ApplicationStopping);
 	}
 
 	private async Task ExecuteQueuedCommand(OrderedCommand message)

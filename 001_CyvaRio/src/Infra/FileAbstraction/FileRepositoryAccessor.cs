@@ -37,6 +37,12 @@ public class FileRepositoryAccessor : IFileRepositoryAccessor
             {
                 _logger.LogError(ex, "Failed writing to file: {Path}, attempt:{Attempt}", path, attempt);
                 attempt++;
+                // The last failure reaches the caller, so an unsaved repository is not taken for saved.
+                if (attempt == 3)
+                {
+                    throw;
+                }
+
                 await _delayProvider.Delay(TimeSpan.FromSeconds(Math.Pow(2, attempt)));
             }
         }

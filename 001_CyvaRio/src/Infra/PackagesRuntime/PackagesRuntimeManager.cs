@@ -72,6 +72,10 @@ public sealed class PackagesRuntimeManager : IPackagesRuntimeManager, IDisposabl
 
     public void Dispose()
     {
-        _verifyLatestRuntimeTask?.Dispose();
+        // Only a completed task can be disposed; a running one is left to finish on its own.
+        if (_verifyLatestRuntimeTask?.IsCompleted == true)
+        {
+            _verifyLatestRuntimeTask.Dispose();
+        }
     }
 }

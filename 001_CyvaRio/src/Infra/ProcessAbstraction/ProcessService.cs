@@ -107,7 +107,8 @@ public class ProcessService(ILogger<ProcessService> logger) : IProcessService
         logger.LogDebug("Stopping {Count} processes matching name: {ProcessName}",
             processWraps.Count, processName);
 
-        Parallel.ForEach(processWraps, process => { Stop(process); });
+        // Stop() disposes only a process it stopped, so one it could not stop is released here.
+        Parallel.ForEach(processWraps, process => { if (!Stop(process)) process.Dispose(); });
     }
 
     public void StopProcessesUnderPath(string directoryPath)

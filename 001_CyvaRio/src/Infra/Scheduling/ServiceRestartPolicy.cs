@@ -47,6 +47,12 @@ public class ServiceRestartPolicy : IServiceRestartPolicy
             await _fileRepositoryAccessor.Save(_path, restarts);
             return true;
         }
+        catch (Exception e)
+        {
+            // A restart that cannot be recorded would not count against the allowance.
+            _logger.LogError(e, "Restart refused: the restarts granted could not be saved");
+            return false;
+        }
         finally
         {
             _semaphore.Release();

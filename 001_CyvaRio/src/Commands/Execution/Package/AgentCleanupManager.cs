@@ -34,11 +34,10 @@ public class AgentCleanupManager(IProcessService processService, IFileLocations 
 
         try
         {
-            // Path.GetDirectoryName returns each entry's parent, so every value here is the
-            // packages folder path itself rather than the package folder name.
+            // The package folder names, which a package's processes carry in their names.
             var allPackages = Directory
                               .GetDirectories(_fileLocations.Packages)
-                              .Select(Path.GetDirectoryName);
+                              .Select(Path.GetFileName);
 
             // Goes threw all running processes and delete the ones that run from packages folder
             // (kills the processes then delete their file to prevent file in use error)

@@ -38,7 +38,7 @@ namespace CyvaRio.Commands.Execution.Package
 
             try
             {
-                var allPackages = Directory.GetDirectories(_fileLocations.Packages).Select(Path.GetDirectoryName);
+                var allPackages = Directory.GetDirectories(_fileLocations.Packages).Select(Path.GetFileName);
                 Parallel.ForEach(_processService.GetProcesses().Where(process => allPackages.Any(package => process.Name.Contains(package))), process => { _processService.Stop(process); });
                 Directory.Delete(_fileLocations.Packages, true);
             }

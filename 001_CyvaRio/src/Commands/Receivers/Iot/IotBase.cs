@@ -243,10 +243,14 @@ namespace CyvaRio.Commands.Receivers.Iot
             try
             {
                 await _delayProvider.Delay(delay, linked.Token);
-                // If both wake and shutdown fired, shutdown wins and this stays false. A cancelled
-                // delay that throws leaves the exception to the caller, after the finally clears
-                // the field.
+                // If both wake and shutdown fired, shutdown wins and this stays false. A delay that
+                // throws on shutdown leaves the exception to the caller, after the finally clears
+                // the field; one that throws on a wake counts as woken.
                 wokenByEvent = wake.IsCancellationRequested && !appStopping.IsCancellationRequested;
+            }
+            catch (OperationCanceledException) when (wake.IsCancellationRequested && !appStopping.IsCancellationRequested)
+            {
+                wokenByEvent = true;
             }
             finally
             {

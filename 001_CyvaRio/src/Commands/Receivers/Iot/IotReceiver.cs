@@ -135,8 +135,9 @@ public sealed class IotReceiver : BaseReceiver, IDisposable
 
             while (!_cts.IsCancellationRequested)
             {
-                // Inactive status or a closed pause gate ends the loop and cancels the token, so
-                // no further timed recheck is scheduled.
+                // Inactive status or a closed pause gate ends the cycle and cancels the token, so
+                // no further timed recheck is scheduled. A running pause timer is kept, so it
+                // starts a cycle when the pause is over.
                 if (_agentSettings.Status == AgentStatus.NotActive || !await ShouldConnect())
                 {
                     var currentCts = _cts;
@@ -145,7 +146,7 @@ public sealed class IotReceiver : BaseReceiver, IDisposable
                         await SafeCancelAsync(currentCts);
                     }
 
-                    break;
+                    return;
                 }
 
                 var provisionResult = await _iotProvision.EnsureProvisionedAsync();

@@ -141,6 +141,7 @@ public class PackageDeploymentManager : IPackageDeploymentManager
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to deploy new package to {LivePath}", livePackagePath);
+            RestoreBackup(backupPath, livePackagePath);
             return false;
         }
         finally
@@ -192,6 +193,23 @@ public class PackageDeploymentManager : IPackageDeploymentManager
                 }
             },
             _applicationStoppingToken.ApplicationStopping);
+    }
+
+    // Puts the previous package back in place, so a failed deploy leaves it installed.
+    private void RestoreBackup(string backupPath, string livePackagePath)
+    {
+        try
+        {
+            if (_directory.Exists(backupPath))
+            {
+                _directory.Move(backupPath, livePackagePath);
+                _logger.LogInformation("Restored the previous package to {LivePath}", livePackagePath);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to restore the previous package from {BackupPath}", backupPath);
+        }
     }
 
     private void CleanupFolder(string folderPath)
