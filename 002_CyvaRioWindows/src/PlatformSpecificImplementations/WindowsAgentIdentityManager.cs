@@ -44,17 +44,17 @@ public class WindowsAgentIdentityManager : AgentIdentityManager
     {
         var newAgentId = Guid.NewGuid();
 
+        // Throws if the stored settings lack an account or environment, or the relations cannot
+        // be fetched, before the service is stopped or anything is cleaned up.
+        var currentSettings = await ValidateAgentSettingsAsync();
+
+        (var customerId, var folderId) = await GetAgentRelationsAsync();
+
         // The service is stopped before any file is touched so it does not read or rewrite
         // settings while they are being replaced.
         await ChangeAgentServiceStatus(ServiceControllerStatus.Stopped);
 
         CleanupPreviousInstallation(true);
-
-        // Throws if the stored settings lack an account or environment; by then the service is
-        // already stopped and is not restarted.
-        var currentSettings = await ValidateAgentSettingsAsync();
-
-        (var customerId, var folderId) = await GetAgentRelationsAsync();
 
         // Persists a blank agent id while keeping account and environment, so the old identity is
         // gone even if creating the new file fails.
@@ -118,11 +118,11 @@ public class WindowsAgentIdentityManager : AgentIdentityManager
 
         async Task OnExceptionAsync(int retryAttempt, Exception ex)
         {
-            // Reached only on the final attempt; returning here ends the loop without throwing.
+            // Reached only on the final attempt; the failure reaches the caller.
             if (retryAttempt == maxRetries)
             {
                 _logger.LogError(ex, "Failed to change CyvaRio service status to {TargetStatus} after maximum retries", targetStatus);
-                return;
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(ex);
             }
 
             // Delay doubles per failed attempt: 1000 ms after attempt 0, 2000 ms after 1, 4000 ms
@@ -133,9 +133,8 @@ public class WindowsAgentIdentityManager : AgentIdentityManager
             await Task.Delay(delayMs);
         }
 
-        // Runs maxRetries + 1 attempts (0..3). When the last one fails the error is only logged
-        // and the method returns normally, so callers carry on with the service in whatever state
-        // it reached.
+        // Runs maxRetries + 1 attempts (0..3). When the last one fails its error is logged and
+        // thrown, so callers do not carry on with the service in the wrong state.
         for (var attempt = 0; attempt <= maxRetries; attempt++)
         {
             try

@@ -23,17 +23,22 @@ internal sealed class WindowsAgentServiceController : IAgentServiceController
 
     /// <summary>
     /// Stops, waits briefly, then starts the service; the restart scheduled task is removed only
-    /// after the start step has finished, whether or not it succeeded.
+    /// after the restart has finished, whether or not it succeeded.
     /// </summary>
     public async Task RestartAsync()
     {
-        await ChangeAgentServiceStatus(ServiceControllerStatus.Stopped);
+        try
+        {
+            await ChangeAgentServiceStatus(ServiceControllerStatus.Stopped);
 
-        await Task.Delay(RestartGraceDelay);
+            await Task.Delay(RestartGraceDelay);
 
-        await ChangeAgentServiceStatus(ServiceControllerStatus.Running);
-
-        await DeleteRestartScheduledTask();
+            await ChangeAgentServiceStatus(ServiceControllerStatus.Running);
+        }
+        finally
+        {
+            await DeleteRestartScheduledTask();
+        }
     }
 
     public Task StopAsync() => ChangeAgentServiceStatus(ServiceControllerStatus.Stopped);
@@ -42,8 +47,8 @@ internal sealed class WindowsAgentServiceController : IAgentServiceController
 
     /// <summary>
     /// Tries up to four times in total (first attempt plus 3 retries), waiting 1000, 2000 and 4000
-    /// ms between attempts. After the last failure the error is logged and not rethrown, so callers
-    /// cannot tell success from failure.
+    /// ms between attempts. After the last failure the error is logged and rethrown, so callers
+    /// can tell success from failure.
     /// </summary>
     private async Task ChangeAgentServiceStatus(ServiceControllerStatus targetStatus)
     {
@@ -85,6 +90,7 @@ internal sealed class WindowsAgentServiceController : IAgentServiceController
                     _logger.LogError(ex,
                         "Failed to change CyvaRio service status to {TargetStatus} after maximum retries",
                         targetStatus);
+                    throw;
                 }
                 else
                 {
