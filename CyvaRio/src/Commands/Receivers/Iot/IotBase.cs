@@ -451,11 +451,11 @@ namespace CyvaRio.Commands.Receivers.Iot
                         .WithCertificateValidationHandler(ValidateServerCertificate);
 
                     // On port 443 the MQTT protocol is negotiated through ALPN.
-                    if (tcpPort == 443)
+                    if (tcpPort == Constants.TlsAlpnServerPort)
                         options.WithApplicationProtocols(
                             new List<System.Net.Security.SslApplicationProtocol>
                             {
-                                new System.Net.Security.SslApplicationProtocol("x-amzn-mqtt-ca"),
+                                new System.Net.Security.SslApplicationProtocol(Constants.AwsIotMqttAlpnProtocol),
                             });
                 })
                 .WithKeepAlivePeriod(KeepAlivePeriod)

@@ -17,12 +17,12 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
         {
             // Each environment gets its own folder, so stage and production data never overwrite
             // each other.
-            return Path.Combine(_fileLocations.Data, environment, "iot_conf.json");
+            return Path.Combine(_fileLocations.Data, environment, Constants.IotConfigurationFile);
         }
 
         public string ResolveAgentCertificatePath(string environment)
         {
-            return Path.Combine(_fileLocations.Certificates, environment, "agent.cert.pfx");
+            return Path.Combine(_fileLocations.Certificates, environment, Constants.AgentCertificateFile);
         }
 
 

@@ -13,8 +13,8 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
         public IReadOnlyList<int> GetPortsToTry(int configuredPort)
         {
             var ports = new List<int>(2) { configuredPort };
-            if (configuredPort != 443)
-                ports.Add(443);
+            if (configuredPort != Constants.TlsAlpnServerPort)
+                ports.Add(Constants.TlsAlpnServerPort);
 
             var remembered = _lastReachablePort;
             // A remembered port that is not among the candidates is ignored, and 0 means no port

@@ -10,7 +10,7 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
         {
             Environment = "stage";
             TcpServer = "iot-broker.stage.example";
-            TcpServerPort = 8883;
+            TcpServerPort = Constants.TcpServerPort;
             CertificatePath = iotPathResolver.ResolveAgentCertificatePath(Environment);
             DataPath = iotPathResolver.ResolveAgentDataPath(Environment);
             BootstrapCertificateManifestPath = iotPathResolver.ResolveManifestAssemblyPath(Environment);
