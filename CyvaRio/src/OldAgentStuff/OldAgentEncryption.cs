@@ -19,20 +19,20 @@ namespace CyvaRio.OldAgentStuff
             var keySize = 256;
 
             //Generate init vector
-            var initVectortext = GenerateInitVector();
+            var initVectorText = GenerateInitVector();
 
             //Pass phrase
             var passphrase = GetPassPhrase();
             //Salt
             var salt = GetSalt();
-            var initVectortewBytes = Encoding.ASCII.GetBytes(initVectortext);
+            var initVectorBytes = Encoding.ASCII.GetBytes(initVectorText);
             var saltBytes = Encoding.ASCII.GetBytes(salt);
             var derivedKey = new PasswordDeriveBytes(passphrase, saltBytes, hashAlgorithm, passwordIterations);
             var key = derivedKey.GetBytes(keySize / 8);
 
             using (var aesAlg = Aes.Create())
             {
-                return Convert.ToBase64String(EncryptStringToBytes_Aes(plainText, key, initVectortewBytes));
+                return Convert.ToBase64String(EncryptStringToBytes_Aes(plainText, key, initVectorBytes));
             }
         }
         [DynamicDependency(DynamicallyAccessedMemberTypes.All, typeof(SHA1CryptoServiceProvider))]
@@ -43,20 +43,20 @@ namespace CyvaRio.OldAgentStuff
             var passwordIterations = 2;
             var keySize = 256;
             //Generate init vector
-            var initVectortext = GenerateInitVector();
+            var initVectorText = GenerateInitVector();
             //Pass phrase
 
             var passphrase = GetPassPhrase();
             //Salt
             var salt = GetSalt();
-            var initVectortewBytes = Encoding.ASCII.GetBytes(initVectortext);
+            var initVectorBytes = Encoding.ASCII.GetBytes(initVectorText);
             //Setup keys
             var saltBytes = Encoding.ASCII.GetBytes(salt);
             var cipherTextBytes = Convert.FromBase64String(cipherText);
             var derivedKey = new PasswordDeriveBytes(passphrase, saltBytes, hashAlgorithm, passwordIterations);
             var key = derivedKey.GetBytes(keySize / 8);
 
-            return DecryptStringFromBytes_Aes(cipherTextBytes, key, initVectortewBytes);
+            return DecryptStringFromBytes_Aes(cipherTextBytes, key, initVectorBytes);
 
 
         }
@@ -97,10 +97,10 @@ namespace CyvaRio.OldAgentStuff
 
             for (var i = 0; i < s.Length; i++)
             {
-                var chararcter = s[i];
+                var character = s[i];
 
                 var exponent = s[s.Length - 1 - i] % 19;
-                var modCalc = (ushort)(Math.Pow(chararcter, exponent) % 255);
+                var modCalc = (ushort)(Math.Pow(character, exponent) % 255);
 
                 var modChar = (char)modCalc;
 
@@ -119,10 +119,10 @@ namespace CyvaRio.OldAgentStuff
 
             for (var i = 0; i < s.Length; i++)
             {
-                var chararcter = s[i];
+                var character = s[i];
 
                 var exponent = s[s.Length - 1 - i] % 17;
-                var modCalc = (ushort)(Math.Pow(chararcter, exponent) % 255);
+                var modCalc = (ushort)(Math.Pow(character, exponent) % 255);
 
                 var modChar = (char)modCalc;
 
