@@ -9,7 +9,7 @@ namespace CyvaRio.Settings
         /// <summary>
         /// Null means no customer is assigned.
         /// </summary>
-        public int? CusotmerId { get; set; }
+        public int? CustomerId { get; set; }
         public int? FolderId { get; set; }
     }
 }
