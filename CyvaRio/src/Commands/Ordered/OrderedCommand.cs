@@ -32,7 +32,7 @@ public class OrderedCommand : ICommand
 		await _orderedCommandsService.Add(this);
 	}
 
-	internal bool IsEligableForExecution()
+	internal bool IsEligibleForExecution()
 	{
 		// Commands without a payload or enqueue time are never executed and get dropped by the
 		// processing loop.

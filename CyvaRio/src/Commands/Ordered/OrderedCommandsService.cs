@@ -82,7 +82,7 @@ public class OrderedCommandsService : IOrderedCommandsService, IHandleNotificati
 			// A command that fails is logged, and the loop goes on with the next one.
 			try
 			{
-				if (!message.IsEligableForExecution())
+				if (!message.IsEligibleForExecution())
 				{
 					await RemoveNotEligibleCommandFromQueue(message);
 					continue;
@@ -96,7 +96,7 @@ public class OrderedCommandsService : IOrderedCommandsService, IHandleNotificati
 				}
 
 				// Checked again because the sleep may push the command past its TTL.
-				if (!message.IsEligableForExecution())
+				if (!message.IsEligibleForExecution())
 				{
 					await RemoveNotEligibleCommandFromQueue(message);
 					continue;
