@@ -13,5 +13,5 @@ public interface IX509Certificate2
 
     X509Certificate2 CreateFromPem(ReadOnlySpan<char> certificatePem, ReadOnlySpan<char> privateKey);
 
-    byte[] ExportBytes(X509Certificate2 certificate, X509ContentType contetType);
+    byte[] ExportBytes(X509Certificate2 certificate, X509ContentType contentType);
 }

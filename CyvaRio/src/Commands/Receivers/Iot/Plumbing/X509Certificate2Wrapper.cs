@@ -17,6 +17,6 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
         /// Exporting as Pfx includes the private key only when the certificate has one, as it does
         /// after CreateFromPem.
         /// </summary>
-        public byte[] ExportBytes(X509Certificate2 certificate, X509ContentType contetType) => certificate.Export(contetType);
+        public byte[] ExportBytes(X509Certificate2 certificate, X509ContentType contentType) => certificate.Export(contentType);
     }
 }
