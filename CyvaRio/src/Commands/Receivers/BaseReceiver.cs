@@ -16,7 +16,7 @@ namespace CyvaRio.Commands.Receivers
         }
 
         public abstract ValueTask ConnectAsync();
-        public abstract ValueTask DisconnectAsync(TimeSpan pauseTimeInMinutes);
+        public abstract ValueTask DisconnectAsync(TimeSpan pauseTime);
         public abstract ValueTask Handle(AgentSettingsUpdated notification);
         public abstract ValueTask Handle(AgentStartingEvent notification);
         public abstract ValueTask Handle(NoCommandsIntervalElapsedEvent notification);

@@ -17,8 +17,5 @@ public interface ICommandsReceiver : IHandleNotification<AgentSettingsUpdated>,
 
     ValueTask ConnectAsync();
 
-    /// <summary>
-    /// The TimeSpan carries its own unit; pass a TimeSpan, not a count of minutes.
-    /// </summary>
-    ValueTask DisconnectAsync(TimeSpan pauseTimeInMinutes);
+    ValueTask DisconnectAsync(TimeSpan pauseTime);
 }

@@ -16,7 +16,7 @@ namespace CyvaRio.Commands.Receivers.Iot
         protected readonly IMqttFactoryWrapper _mqttFactory;
         protected readonly IX509Certificate2 _certificateService;
         protected readonly IIotRepository _repository;
-        protected readonly IApplicationStoppingToken _applicationLifetime;
+        protected readonly IApplicationStoppingToken _applicationStoppingToken;
         protected readonly IDelayProvider _delayProvider;
         private readonly IIotPortSelector _portSelector;
 
@@ -68,7 +68,7 @@ namespace CyvaRio.Commands.Receivers.Iot
             IMqttFactoryWrapper mqttFactory,
             IX509Certificate2 certificateService,
             IIotRepository repository,
-            IApplicationStoppingToken applicationLifetime,
+            IApplicationStoppingToken applicationStoppingToken,
             IDelayProvider delayProvider,
             IIotPortSelector portSelector)
         {
@@ -76,7 +76,7 @@ namespace CyvaRio.Commands.Receivers.Iot
             _mqttFactory = mqttFactory;
             _certificateService = certificateService;
             _repository = repository;
-            _applicationLifetime = applicationLifetime;
+            _applicationStoppingToken = applicationStoppingToken;
             _delayProvider = delayProvider;
             _portSelector = portSelector;
             _callerType = GetType().Name;
@@ -114,7 +114,7 @@ namespace CyvaRio.Commands.Receivers.Iot
 
             try
             {
-                var cancellationToken = _applicationLifetime.ApplicationStopping;
+                var cancellationToken = _applicationStoppingToken.ApplicationStopping;
 
                 _ = Task.Run(async () =>
                 {
@@ -290,7 +290,7 @@ namespace CyvaRio.Commands.Receivers.Iot
         {
             // The caller owns and must dispose the returned source, since CancelAfter holds a
             // timer.
-            var cts = CancellationTokenSource.CreateLinkedTokenSource(_applicationLifetime.ApplicationStopping, additionalToken);
+            var cts = CancellationTokenSource.CreateLinkedTokenSource(_applicationStoppingToken.ApplicationStopping, additionalToken);
             cts.CancelAfter(NetworkOperationTimeout);
             return cts;
         }
@@ -306,9 +306,9 @@ namespace CyvaRio.Commands.Receivers.Iot
 
             // This delay also takes the stopping token. The check that follows handles a provider
             // that returns instead of throwing.
-            await _delayProvider.Delay(PingRetryDelay, _applicationLifetime.ApplicationStopping);
+            await _delayProvider.Delay(PingRetryDelay, _applicationStoppingToken.ApplicationStopping);
 
-            if (_applicationLifetime.ApplicationStopping.IsCancellationRequested)
+            if (_applicationStoppingToken.ApplicationStopping.IsCancellationRequested)
                 return false;
 
             return await TrySinglePingAsync(PingTimeout);
@@ -335,7 +335,7 @@ namespace CyvaRio.Commands.Receivers.Iot
 
             try
             {
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(_applicationLifetime.ApplicationStopping);
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(_applicationStoppingToken.ApplicationStopping);
                 cts.CancelAfter(timeout);
 
                 await client.PingAsync(cts.Token);
@@ -399,7 +399,7 @@ namespace CyvaRio.Commands.Receivers.Iot
             var ports = _portSelector.GetPortsToTry(_configuredTcpPort).Take(MaxPortAttemptsPerConnect).ToList();
             var failures = new List<Exception>();
 
-            using var budgetCts = CancellationTokenSource.CreateLinkedTokenSource(_applicationLifetime.ApplicationStopping);
+            using var budgetCts = CancellationTokenSource.CreateLinkedTokenSource(_applicationStoppingToken.ApplicationStopping);
             budgetCts.CancelAfter(ConnectWithFallbackBudget);
 
             foreach (var port in ports)
@@ -415,7 +415,7 @@ namespace CyvaRio.Commands.Receivers.Iot
                     _logger.LogInformation("IoT connected to {Server} on port {Port} ({Caller})", _tcpServer, port, _callerType);
                     return result;
                 }
-                catch (Exception ex) when (!_applicationLifetime.ApplicationStopping.IsCancellationRequested)
+                catch (Exception ex) when (!_applicationStoppingToken.ApplicationStopping.IsCancellationRequested)
                 {
                     // The connected handlers may finish their work and tear the client down before
                     // the connect returns; then there is nothing left to connect and no result.

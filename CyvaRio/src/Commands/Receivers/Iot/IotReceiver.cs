@@ -329,11 +329,11 @@ public sealed class IotReceiver : BaseReceiver, IDisposable
     }
 
 
-    public override async ValueTask DisconnectAsync(TimeSpan pauseTimeInMinutes)
+    public override async ValueTask DisconnectAsync(TimeSpan pauseTime)
     {
         // A negative pause disconnects with no timer and no stored expiration, so the device stays
         // off until an explicit connect or a start.
-        if (pauseTimeInMinutes < TimeSpan.Zero)
+        if (pauseTime < TimeSpan.Zero)
         {
             StopPauseInterval();
             await StopIotAsync();
@@ -344,12 +344,12 @@ public sealed class IotReceiver : BaseReceiver, IDisposable
         var dataPath = _iotSettingsFactory.GetSettings(_agentSettings.Environment).DataPath;
         // Stored before disconnecting, so the gate already refuses a start that races with this
         // disconnect.
-        await _iotRepository.UpdatePauseExpiration(dataPath, _timeProvider.GetTime().AddMinutes(pauseTimeInMinutes.TotalMinutes));
+        await _iotRepository.UpdatePauseExpiration(dataPath, _timeProvider.GetTime().AddMinutes(pauseTime.TotalMinutes));
 
         await StopIotAsync();
         // Two extra seconds so the first gate check falls after the stored expiration rather than
         // just before it.
-        StartPauseInterval(pauseTimeInMinutes.Add(TimeSpan.FromSeconds(2)));
+        StartPauseInterval(pauseTime.Add(TimeSpan.FromSeconds(2)));
     }
 
     private static async Task SafeCancelAsync(CancellationTokenSource cts)

@@ -23,24 +23,24 @@ public sealed class PubNubReceiver : BaseReceiver
     private readonly INoCommandsIntervalService _commandInterval;
     private readonly ILogger<PubNubReceiver> _logger;
     private readonly IPubnubConnectionFactory _pubnubConnectionFactory;
-    private readonly IReceiversPendingCommands _receivedPendingCommand;
+    private readonly IReceiversPendingCommands _receiversPendingCommands;
     private IPubnub _pubnub;
 
     public PubNubReceiver(IAgentSettings agentSettings,
         IPubnubConnectionFactory pubnubConnectionFactory,
         IReceivedCommandsHandler commandsHandler,
         ILogger<PubNubReceiver> logger,
-        IReceiversPendingCommands receiversPendingCommand,
+        IReceiversPendingCommands receiversPendingCommands,
         IJsonifier jsonifier,
-        INoCommandsIntervalService commandSchedulerService) : base(receiversPendingCommand, ReceiverType.Pubnub)
+        INoCommandsIntervalService commandInterval) : base(receiversPendingCommands, ReceiverType.Pubnub)
     {
         _agentSettings = agentSettings;
         _pubnubConnectionFactory = pubnubConnectionFactory;
         _commandsHandler = commandsHandler;
         _logger = logger;
-        _receivedPendingCommand = receiversPendingCommand;
+        _receiversPendingCommands = receiversPendingCommands;
         _jsonifier = jsonifier;
-        _commandInterval = commandSchedulerService;
+        _commandInterval = commandInterval;
     }
 
     /// <summary>
@@ -94,7 +94,7 @@ public sealed class PubNubReceiver : BaseReceiver
         _logger.LogInformation("Pubnub received message: {Message}", message);
         // Polling is stopped before parsing, so even a message that fails to deserialize counts as
         // proof the channel is alive.
-        _receivedPendingCommand.StopPolling();
+        _receiversPendingCommands.StopPolling();
 
         var command = _jsonifier.Deserialize<CommandDto>(message);
         if (command == null)
@@ -113,13 +113,13 @@ public sealed class PubNubReceiver : BaseReceiver
         _logger.LogInformation("Pubnub connected");
         // Connect and reconnect both land here, so commands queued while disconnected are run once
         // the channel is up.
-        await _receivedPendingCommand.StopPollingAndExecute(Type);
+        await _receiversPendingCommands.StopPollingAndExecute(Type);
     }
 
     private Task OnError(string error)
     {
         _logger.LogError("Unexpected error while subscribing to PubNub. Error - {Error}", error);
-        _receivedPendingCommand.StartPollingIfNeeded(Type);
+        _receiversPendingCommands.StartPollingIfNeeded(Type);
         return Task.CompletedTask;
     }
 
@@ -192,7 +192,7 @@ public sealed class PubNubReceiver : BaseReceiver
     }
 
     /// <inheritdoc />
-    public override ValueTask DisconnectAsync(TimeSpan pauseTimeInMinutes)
+    public override ValueTask DisconnectAsync(TimeSpan pauseTime)
     {
         return ValueTask.CompletedTask;
     }

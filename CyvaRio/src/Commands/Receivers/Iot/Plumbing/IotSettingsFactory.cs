@@ -5,13 +5,13 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
 {
     internal class IotSettingsFactory : IIotSettingsFactory
     {
-        private readonly Dictionary<string, IIotSettings> _settingsFactory;
+        private readonly Dictionary<string, IIotSettings> _settingsByEnvironment;
         private readonly IAgentToGlobalEnvironmentConverter _environmentConverter;
 
         public IotSettingsFactory(IEnumerable<IIotSettings> iotSettings, IAgentToGlobalEnvironmentConverter environmentConverter)
         {
             // Two settings that share an Environment make ToDictionary throw.
-            _settingsFactory = iotSettings.ToDictionary(i => i.Environment, i => i);
+            _settingsByEnvironment = iotSettings.ToDictionary(i => i.Environment, i => i);
             _environmentConverter = environmentConverter;
         }
 
@@ -20,7 +20,7 @@ namespace CyvaRio.Commands.Receivers.Iot.Plumbing
             var env = _environmentConverter.Convert(environment);
             // The key is looked up by indexer, so a converted environment with no registered
             // settings throws KeyNotFoundException.
-            return _settingsFactory[env];
+            return _settingsByEnvironment[env];
         }
     }
 }

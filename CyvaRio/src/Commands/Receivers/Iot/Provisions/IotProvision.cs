@@ -61,10 +61,10 @@ namespace CyvaRio.Commands.Receivers.Iot.Provisions
         public IotProvision(
             ILogger<IotProvision> logger, IIotRepository repository, IJsonifier jsonifier,
             IAgentSettings agentSettings, IIotSettingsFactory iotSettingsFactory,
-            IApplicationStoppingToken applicationLifetime, IMqttFactoryWrapper mqttFactory,
+            IApplicationStoppingToken applicationStoppingToken, IMqttFactoryWrapper mqttFactory,
             IDelayProvider delayProvider, IX509Certificate2 certificateService, IOsTypeProvider osTypeProvider,
             IIotPortSelector portSelector)
-            : base(logger, mqttFactory, certificateService, repository, applicationLifetime, delayProvider, portSelector)
+            : base(logger, mqttFactory, certificateService, repository, applicationStoppingToken, delayProvider, portSelector)
         {
             _jsonifier = jsonifier;
             _agentSettings = agentSettings;
@@ -105,7 +105,7 @@ namespace CyvaRio.Commands.Receivers.Iot.Provisions
                 // The wait below ends early when the application stops or when Disconnect cancels
                 // _finishedProvisioning after success or failure.
                 using var combinedCts = CancellationTokenSource.CreateLinkedTokenSource(
-                    _applicationLifetime.ApplicationStopping, _finishedProvisioning.Token);
+                    _applicationStoppingToken.ApplicationStopping, _finishedProvisioning.Token);
 
                 var connectResult = await ConnectWithPortFallbackAsync();
 
@@ -183,9 +183,9 @@ namespace CyvaRio.Commands.Receivers.Iot.Provisions
                 .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                 .Build();
 
-            using (var subscribeCts = CreateNetworkOperationCts())
+            using (var publishCts = CreateNetworkOperationCts())
             {
-                await _mqttClient.PublishAsync(publishMessage, subscribeCts.Token);
+                await _mqttClient.PublishAsync(publishMessage, publishCts.Token);
             }
         }
 
