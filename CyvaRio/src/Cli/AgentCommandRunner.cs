@@ -68,7 +68,7 @@ public class AgentCommandRunner : IAgentCommandRunner
                                                                        folderId);
         // An existing settings file also returns 0, so rerunning init-settings over an installed
         // agent does not fail; an invalid account id alone gets 2 so callers can tell it apart.
-        var exitCode = result switch
+        return result switch
         {
             InitialSettingsBuilder.CreateSettingsFileResult.Success => 0,
             InitialSettingsBuilder.CreateSettingsFileResult.FileAlreadyExists => 0,
@@ -76,8 +76,6 @@ public class AgentCommandRunner : IAgentCommandRunner
             InitialSettingsBuilder.CreateSettingsFileResult.UnknownError => 1,
             _ => 1
         };
-
-        return exitCode;
     }
 
     public ValueTask<int> RunHelpCommandAndReturnExitCodeAsync<T>(ParserResult<T> parserResult,
@@ -115,18 +113,18 @@ public class AgentCommandRunner : IAgentCommandRunner
             if (string.IsNullOrWhiteSpace(settings?.Environment))
             {
                 Console.WriteLine("Error occurred: Could not read environment from the agent settings file");
-                return await ValueTask.FromResult(1);
+                return 1;
             }
 
             Console.WriteLine(settings.Environment);
-            return await ValueTask.FromResult(0);
+            return 0;
         }
         catch
         {
             Console.WriteLine("An unexpected error occurred");
         }
 
-        return await ValueTask.FromResult(1);
+        return 1;
     }
 
     private HelpText GenerateHelpText<T>(ParserResult<T> parserResult)
@@ -160,12 +158,10 @@ public class AgentCommandRunner : IAgentCommandRunner
             // Any line containing either key, ignoring case, is dropped, including option lines
             // whose text contains "verb".
             string[] removedLinesKeys = ["ERROR(S)", "Verb"];
-            var result = string.Join(Environment.NewLine,
-                                     helpText.ToString()
-                                             .Split([Environment.NewLine], StringSplitOptions.None)
-                                             .Where(line => !removedLinesKeys.Any(key => line.Contains(key, StringComparison.OrdinalIgnoreCase))));
-
-            return result;
+            return string.Join(Environment.NewLine,
+                               helpText.ToString()
+                                       .Split([Environment.NewLine], StringSplitOptions.None)
+                                       .Where(line => !removedLinesKeys.Any(key => line.Contains(key, StringComparison.OrdinalIgnoreCase))));
         }
 
         return helpText.ToString();
@@ -208,17 +204,17 @@ public class AgentCommandRunner : IAgentCommandRunner
                                                                                  cancellationToken))
             {
                 Console.WriteLine("Uninstallation scheduled.");
-                return await ValueTask.FromResult(0);
+                return 0;
             }
         }
         catch (NotImplementedException)
         {
             Console.WriteLine("Uninstallation using the CLI is not yet supported on this platform.");
-            return await ValueTask.FromResult(1);
+            return 1;
         }
 
         Console.WriteLine("Failed to schedule uninstallation.");
-        return await ValueTask.FromResult(1);
+        return 1;
     }
 
     public async ValueTask<int> RunNewAgentIdCommandAndReturnExitCodeAsync()
@@ -229,7 +225,7 @@ public class AgentCommandRunner : IAgentCommandRunner
             // manager.
             await _agentIdentityManager.GenerateNewAgentIdAsync(true);
             Console.WriteLine("New agent ID generated successfully.");
-            return await ValueTask.FromResult(0);
+            return 0;
         }
         catch (NotImplementedException)
         {
@@ -240,7 +236,7 @@ public class AgentCommandRunner : IAgentCommandRunner
             Console.WriteLine($"An unexpected error occurred: {ex.Message}");
         }
 
-        return await ValueTask.FromResult(1);
+        return 1;
     }
 
     public async ValueTask<int> RunRestartServiceCommandAndReturnExitCodeAsync()

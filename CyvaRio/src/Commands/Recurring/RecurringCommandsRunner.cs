@@ -75,7 +75,7 @@ namespace CyvaRio.Commands.Recurring
                             recurringCommandDto.Name + recurringCommandDto.RunArguments,
                             recurringCommandDto.Signature))
                     {
-                        logger.LogCritical($"Invalid command signature, id: {{Command}}", jsonifier.Serialize(recurringCommandDto));
+                        logger.LogCritical("Invalid command signature, id: {Command}", jsonifier.Serialize(recurringCommandDto));
                         continue;
                     }
 

@@ -6,7 +6,6 @@ public class Base64Sha1Hash : ISha1Hash
 {
     public string Hash(byte[] data)
     {
-        var base64 = Convert.ToBase64String(SHA1.HashData(data));
-        return base64;
+        return Convert.ToBase64String(SHA1.HashData(data));
     }
 }

@@ -7,8 +7,7 @@ public class Base64Sha256Hash : ISha256Hash
 {
     public string Hash(byte[] data)
     {
-        var base64 = Convert.ToBase64String(SHA256.HashData(data));
-        return base64;
+        return Convert.ToBase64String(SHA256.HashData(data));
     }
 
     public string Hash(string data)

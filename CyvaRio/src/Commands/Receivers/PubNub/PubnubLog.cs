@@ -17,7 +17,7 @@ namespace CyvaRio.Commands.Receivers.PubNub
             _logger = new LoggerConfiguration()
                 .MinimumLevel.ControlledBy(loggingLevelSwitch)
                 .WriteTo.File(
-                    Path.Combine(fileLocations.Logging, $"pubnubLog.txt"),
+                    Path.Combine(fileLocations.Logging, "pubnubLog.txt"),
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message}{NewLine}",
                     levelSwitch: loggingLevelSwitch,
                     fileSizeLimitBytes: 1048576 * 5,

@@ -306,7 +306,7 @@ public sealed partial class IotConnect : IotBase, IIotConnect, IAsyncDisposable
             .WithTopicFilter($"commands/{_agentSettings.AccountId}/{_agentSettings.AgentId}/{Environment.MachineName}", MqttQualityOfServiceLevel.AtLeastOnce)
             .WithTopicFilter($"commands/{_agentSettings.AccountId}/{_agentSettings.AgentId}", MqttQualityOfServiceLevel.AtLeastOnce)
             .WithTopicFilter($"commands/{_agentSettings.AccountId}", MqttQualityOfServiceLevel.AtLeastOnce)
-            .WithTopicFilter($"commands", MqttQualityOfServiceLevel.AtLeastOnce)
+            .WithTopicFilter("commands", MqttQualityOfServiceLevel.AtLeastOnce)
             .Build();
 
         var subscribeResult = await _mqttClient.SubscribeAsync(subscribeOptions, cancellationToken);

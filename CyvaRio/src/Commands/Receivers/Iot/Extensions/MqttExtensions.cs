@@ -10,9 +10,6 @@ public static class MqttExtensions
     /// </summary>
     public static (string topic, string message) GetTopicAndMessage(this MqttApplicationMessage message)
     {
-        var topic = message.Topic;
-        var payloadReadOnly = message.Payload; // ReadOnlySequence<byte>
-        var payloadString = Encoding.UTF8.GetString(payloadReadOnly);
-        return new(topic, payloadString);
+        return (message.Topic, Encoding.UTF8.GetString(message.Payload));
     }
 }
