@@ -19,7 +19,7 @@ public class WindowsAgentIdentityManager : AgentIdentityManager
 
     public WindowsAgentIdentityManager(
         IInitialSettingsBuilder initialSettingsBuilder,
-        IAgentCleanupManager agentPackagesManager,
+        IAgentCleanupManager agentCleanupManager,
         IOldAgentSettingsManager oldAgentSettingsManager,
         IAgentSettingsRepository agentSettingsRepository,
         ICryptographer cryptographer,
@@ -27,7 +27,7 @@ public class WindowsAgentIdentityManager : AgentIdentityManager
         IAgentApi agentApi,
         ILogger<WindowsAgentIdentityManager> logger) :
         base(initialSettingsBuilder,
-            agentPackagesManager,
+            agentCleanupManager,
             oldAgentSettingsManager,
             cryptographer,
             agentSettingsManager,

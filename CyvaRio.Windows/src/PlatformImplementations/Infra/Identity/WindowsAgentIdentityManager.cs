@@ -26,7 +26,7 @@ namespace CyvaRio.Windows.PlatformImplementations.Infra.Identity
 
         public WindowsAgentIdentityManager(
             IInitialSettingsBuilder initialSettingsBuilder,
-            IAgentCleanupManager agentPackagesManager,
+            IAgentCleanupManager agentCleanupManager,
             IV1AgentSettingsManager v1AgentSettingsManager,
             IAgentSettingsRepository agentSettingsRepository,
             ICryptographer cryptographer,
@@ -34,7 +34,7 @@ namespace CyvaRio.Windows.PlatformImplementations.Infra.Identity
             IAgentServiceController agentServiceController,
             ILogger<WindowsAgentIdentityManager> logger) : base(
                 initialSettingsBuilder,
-                agentPackagesManager,
+                agentCleanupManager,
                 v1AgentSettingsManager,
                 cryptographer,
                 settingsRecovery,

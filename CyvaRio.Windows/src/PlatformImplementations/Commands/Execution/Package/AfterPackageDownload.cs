@@ -8,7 +8,7 @@ namespace CyvaRio.Windows.PlatformImplementations.Commands.Execution.Package;
 /// </summary>
 public class AfterPackageDownload : IAfterPackageDownload
 {
-    public ValueTask Do(string c, bool f)
+    public ValueTask Do(string packageName, bool isCrossPlatformPackage)
     {
        // Completes synchronously without allocating; both parameters are ignored.
        return ValueTask.CompletedTask;
