@@ -4,7 +4,7 @@ using Microsoft.Win32;
 
 namespace CyvaRio.Windows.PlatformImplementations.Infra.Settings;
 
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("Windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("Windows")]
 public class WindowsSettingsRecovery : IAgentSettingsRecovery
 {
     private readonly ILogger<WindowsSettingsRecovery> _logger;
@@ -36,8 +36,8 @@ public class WindowsSettingsRecovery : IAgentSettingsRecovery
                 AccountAgentInstallationId = key.GetValue("AccountAgentInstallationId") as string,
                 AgentId = key.GetValue("AgentId") as string,
                 Environment = key.GetValue("Environment") as string,
-                CustomerId = long.TryParse(key.GetValue("CustomerId") as string, out var cId) ? cId : null,
-                FolderId = long.TryParse(key.GetValue("FolderId") as string, out var fId) ? fId : null
+                CustomerId = long.TryParse(key.GetValue("CustomerId") as string, out var customerId) ? customerId : null,
+                FolderId = long.TryParse(key.GetValue("FolderId") as string, out var folderId) ? folderId : null
             };
         }
         catch (Exception ex)
