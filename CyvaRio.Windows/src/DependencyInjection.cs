@@ -26,7 +26,7 @@ using CyvaRio.Settings.Recovery;
 
 namespace CyvaRio.Windows;
 
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("Windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("Windows")]
 public static class DependencyInjection
 {
     /// <summary>

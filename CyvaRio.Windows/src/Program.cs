@@ -8,7 +8,7 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace CyvaRio.Windows;
 
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public static class Program
 {
     public static void Main(string[] args)
@@ -24,7 +24,7 @@ public static class Program
 
     public static IHostBuilder CreateServiceHostBuilder(string[] args)
     {
-        var builder = Host.CreateDefaultBuilder(args)
+        return Host.CreateDefaultBuilder(args)
             .UseWindowsService(c =>
             {
                 // Must match the service name used by WindowsAgentServiceController and the
@@ -47,12 +47,11 @@ public static class Program
                 services.AddAgent(args);
                 services.AddWindowsImplementations();
             });
-        return builder;
     }
 
     public static IHostBuilder CreateCliHostBuilder(string[] args)
     {
-        var builder = Host.CreateDefaultBuilder(args)
+        return Host.CreateDefaultBuilder(args)
             .ConfigureLogging(logging =>
             {
                 logging.ClearProviders();
@@ -66,6 +65,5 @@ public static class Program
                 services.AddAgent(args, isCli: true);
                 services.AddWindowsImplementations();
             }).UseConsoleLifetime();
-        return builder;
     }
 }

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace CyvaRio.Windows.PlatformImplementations.Infra.Service;
 
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class WindowsAgentServiceController : IAgentServiceController
 {
     private static readonly TimeSpan StatusTimeout = TimeSpan.FromSeconds(30);

@@ -1,13 +1,15 @@
 using System.ServiceProcess;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace CyvaRio.Windows.PlatformImplementations.Infra.ServiceLifetime;
 
 /// <summary>
 /// Windows service lifetime that also logs power events before passing them to the base behaviour.
 /// </summary>
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal sealed class CustomWindowsServiceLifetime : WindowsServiceLifetime
 {
     private ILogger<CustomWindowsServiceLifetime>? _logger;
@@ -17,22 +19,21 @@ internal sealed class CustomWindowsServiceLifetime : WindowsServiceLifetime
     /// options are registered.
     /// </summary>
     public CustomWindowsServiceLifetime(
-        Microsoft.Extensions.Hosting.IHostEnvironment environment,
-        Microsoft.Extensions.Hosting.IHostApplicationLifetime applicationLifetime,
+        IHostEnvironment environment,
+        IHostApplicationLifetime applicationLifetime,
         ILoggerFactory loggerFactory,
-        Microsoft.Extensions.Options.IOptions<Microsoft.Extensions.Hosting.HostOptions> optionsAccessor)
+        IOptions<HostOptions> optionsAccessor)
         : base(environment, applicationLifetime, loggerFactory, optionsAccessor)
     {
         CreateLogger(loggerFactory);
     }
 
     public CustomWindowsServiceLifetime(
-        Microsoft.Extensions.Hosting.IHostEnvironment environment,
-        Microsoft.Extensions.Hosting.IHostApplicationLifetime applicationLifetime,
+        IHostEnvironment environment,
+        IHostApplicationLifetime applicationLifetime,
         ILoggerFactory loggerFactory,
-        Microsoft.Extensions.Options.IOptions<Microsoft.Extensions.Hosting.HostOptions> optionsAccessor,
-        Microsoft.Extensions.Options.IOptions<Microsoft.Extensions.Hosting.WindowsServiceLifetimeOptions>
-            windowsServiceOptionsAccessor)
+        IOptions<HostOptions> optionsAccessor,
+        IOptions<WindowsServiceLifetimeOptions> windowsServiceOptionsAccessor)
         : base(environment, applicationLifetime, loggerFactory, optionsAccessor, windowsServiceOptionsAccessor)
     {
         CreateLogger(loggerFactory);

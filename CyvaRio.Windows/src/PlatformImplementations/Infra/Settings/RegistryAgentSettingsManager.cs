@@ -4,7 +4,7 @@ using CyvaRio.V1Agent;
 
 namespace CyvaRio.Windows.PlatformImplementations.Infra.Settings;
 
-[System.Runtime.Versioning.SupportedOSPlatformAttribute("Windows")]
+[System.Runtime.Versioning.SupportedOSPlatform("Windows")]
 public class RegistryAgentSettingsManager : IV1AgentSettingsManager
 {
     private readonly ILogger<RegistryAgentSettingsManager> _logger;

@@ -17,7 +17,6 @@ internal class PackageExecutableFactory : IPackageExecutableFactory
         // Native packages run their own executable; cross-platform ones run through the agent's
         // private dotnet host, with the dll passed in the arguments.
         if (!isCrossPlatformPackage) return _fileLocations.ExePath(packageName, isCrossPlatformPackage);
-        var executable = Path.Combine(_fileLocations.DotNetRuntime, "dotnet");
-        return executable;
+        return Path.Combine(_fileLocations.DotNetRuntime, "dotnet");
     }
 }
