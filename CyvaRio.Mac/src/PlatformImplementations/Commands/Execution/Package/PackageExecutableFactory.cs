@@ -20,6 +20,6 @@ internal class PackageExecutableFactory : IPackageExecutableFactory
         if (!isCrossPlatformPackage)
             return _fileLocations.ExePath(packageName, isCrossPlatformPackage);
 
-        return $"{Path.Combine(_fileLocations.DotNetRuntime, "dotnet")}" ?? "";
+        return Path.Combine(_fileLocations.DotNetRuntime, "dotnet");
     }
 }
