@@ -2,6 +2,7 @@ using CyvaRio.Apis;
 using CyvaRio.Commands.Execution.Package.Run;
 using CyvaRio.Infra.FileAbstraction;
 using CyvaRio.Settings;
+using Serilog.Core;
 
 namespace CyvaRio.Windows.PlatformImplementations.Commands.Execution.Package;
 
@@ -16,7 +17,7 @@ internal class RunArgumentsFactory : RunArgumentsFactoryBase
     public RunArgumentsFactory(
         IAgentSettings agentSettings,
         IAgentApi agentApi,
-        Serilog.Core.LoggingLevelSwitch loggingLevelSwitch,
+        LoggingLevelSwitch loggingLevelSwitch,
         IFileLocations fileLocations) : base(
             agentSettings,
             agentApi,
